@@ -1,6 +1,5 @@
 using System;
 using static System.Convert;
-using ElmeTixCommonsV4;
 using System.Text.Json.Serialization;
 using System.Net.NetworkInformation;
 using System.Net.Http;
@@ -14,7 +13,6 @@ using System.Threading.Tasks;
 using Microsoft.Win32;
 using System.Net.Sockets;
 using System.ComponentModel;
-using ElmeTixCommonsV5;
 namespace pl.elmetix.eViewCore 
 {
 	public static class EViewOperationalEventPolicy

@@ -244,7 +244,7 @@ namespace pl.elmetix.eViewCore
     }
 
     /// <summary>
-    /// Values 6 to 8 are unused, and Error is 9.
+    /// Value 8 is unused, and Error is 9.
     /// </summary>
     public enum ScreenCapturePacketKind : int
     {
@@ -254,6 +254,8 @@ namespace pl.elmetix.eViewCore
         DxFullFrame = 3,
         GdiFullFrame = 4,
         MagnificationFullFrame = 5,
+        EcoDxFullFirstFrame = 6,
+        SecureFullFrame = 7,
         Error = 9,
     }
 }

@@ -12,9 +12,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Win32;
-using pl.elmetix.eView.ApiClient.Api;
-using pl.elmetix.eView.ApiClient.Client;
-using pl.elmetix.eView.ApiClient.Model;
 
 namespace pl.elmetix.eViewCore;
 

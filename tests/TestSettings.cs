@@ -1,0 +1,22 @@
+using System.Runtime.CompilerServices;
+
+namespace MyDeskViewer.Tests;
+
+/// <summary>
+/// Runs before any test: every host of the settings points at this machine, so no test reaches a
+/// host that the code names. A test that starts a stand-in sets its own address on top.
+/// </summary>
+internal static class TestSettings
+{
+    [ModuleInitializer]
+    internal static void PointAtThisMachine()
+    {
+        global::elmetix.eSettings.logLocalReceiverPort = 34871;
+        global::elmetix.secData.eViewApiHost = "localhost";
+        global::elmetix.secData.eViewApiUrl = "http://127.0.0.1:9/";
+        global::elmetix.secData.serverHost = "127.0.0.1";
+        global::elmetix.secData.serverIP = "127.0.0.1";
+        global::elmetix.tools.addrLogLocal = "127.0.0.1";
+        global::elmetix.tools.addrExternal = "127.0.0.1";
+    }
+}
