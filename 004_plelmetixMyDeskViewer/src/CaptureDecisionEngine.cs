@@ -1,10 +1,6 @@
 using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using System.Windows;
-using System.Windows.Threading;
-using eView;
-using eViewCore;
 
 namespace pl.elmetix.MyDeskViewer
 {
