@@ -230,6 +230,10 @@ namespace pl.elmetix.eViewCore
         SkippedRecent = 3,
         NoRemoteFiles = 4,
         Failed = 5,
+        RemoteSessionActive = 6,
+        LocalConsoleSessionActive = 7,
+        SkippedInvalidAppDir = 8,
+        SkippedNotWritable = 9,
     }
 
     /// <summary>

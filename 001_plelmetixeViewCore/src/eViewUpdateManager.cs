@@ -67,7 +67,7 @@ public static class eViewUpdateManager
             await LogAsync(callbacks, source, "Update skipped because app directory is invalid. " + appDirError);
             return new eViewUpdateResult
             {
-                Status = eViewUpdateStatus.Skipped,
+                Status = eViewUpdateStatus.SkippedInvalidAppDir,
                 Message = "Update skipped. Original app directory is invalid: " + appDirError
             };
         }
@@ -105,7 +105,7 @@ public static class eViewUpdateManager
             await ClearMarkerAsync(markerPath, source, "serviceNotYetElevated", callbacks);
             return new eViewUpdateResult
             {
-                Status = eViewUpdateStatus.Skipped,
+                Status = eViewUpdateStatus.SkippedNotWritable,
                 Message = probe.Message
             };
         }
@@ -119,7 +119,7 @@ public static class eViewUpdateManager
             await ClearMarkerAsync(markerPath, source, "leaseBusy", callbacks);
             return new eViewUpdateResult
             {
-                Status = eViewUpdateStatus.Skipped,
+                Status = lease.Status == eViewUpdateLeaseAcquireStatus.Recent ? eViewUpdateStatus.SkippedRecent : eViewUpdateStatus.SkippedBusy,
                 Message = reason
             };
         }
@@ -393,7 +393,7 @@ public static class eViewUpdateManager
                 FileName = remote.FileName,
                 Status = needsUpdate ? "Update needed" : "OK, skipped",
                 Progress = needsUpdate ? 30 : 100,
-                Kind = needsUpdate ? eViewUpdateProgressKind.Warning : eViewUpdateProgressKind.Success
+                Kind = needsUpdate ? eViewUpdateProgressKind.UpdateNeeded : eViewUpdateProgressKind.Success
             });
 
             NotifyTotalProgress(callbacks, checkedCount, allowedRemoteFiles.Count);
@@ -1238,6 +1238,26 @@ public static class eViewUpdateManager
             catch
             {
             }
+        }
+    }
+
+    /// <summary>
+    /// Removes this update type's marker when the run is skipped; a missing marker is fine and a
+    /// failed delete is only logged.
+    /// </summary>
+    private static async Task ClearMarkerAsync(string markerPath, string source, string reason, eViewUpdateCallbacks? callbacks)
+    {
+        try
+        {
+            if (File.Exists(markerPath))
+            {
+                File.Delete(markerPath);
+                await LogAsync(callbacks, source, $"Update marker cleared. reason={reason}, marker={markerPath}");
+            }
+        }
+        catch (Exception ex)
+        {
+            await LogAsync(callbacks, source, $"Update marker clear failed. reason={reason}, marker={markerPath}, error={ex.Message}");
         }
     }
 

@@ -266,7 +266,7 @@ public sealed class Worker : BackgroundService
                     Program.DebugFileLog("UpdateCheckLoopAsync", $"AFTER CheckAndApplyAsync updateType={updateType}, status={result.Status}, updated={result.UpdatedCount}, errors={result.ErrorCount}");
                     await elog.log(elogPrefix, from, $"Hourly update result updateType={updateType} ({eViewUpdatePreference.Name(updateType)}), status={result.Status}, checked={result.CheckedCount}, updated={result.UpdatedCount}, skipped={result.SkippedCount}, deleted={result.DeletedCount}, errors={result.ErrorCount}, message={result.Message}");
 
-                    if (result.Status == eViewUpdateStatus.ApplyLaunched)
+                    if (result.Status == eViewUpdateStatus.ApplyStarted)
                     {
                         await elog.log(elogPrefix, from, "Apply script launched: " + result.ApplyScriptPath + ". Waiting for the script to stop and restart the service.");
                         try
@@ -285,7 +285,7 @@ public sealed class Worker : BackgroundService
                     {
                         nextDelay = UpdateBlockedRetryInterval;
                     }
-                    else if (result.Status == eViewUpdateStatus.Error)
+                    else if (result.Status == eViewUpdateStatus.Failed)
                     {
                         nextDelay = UpdateErrorRetryInterval;
                     }

@@ -246,7 +246,7 @@ public partial class updaterModule : Window, System.ComponentModel.INotifyProper
                 }
                 Brush brush = progress.Kind switch
                 {
-                    eViewCore.eViewUpdateProgressKind.Downloading => Brushes.DodgerBlue,
+                    eViewCore.eViewUpdateProgressKind.UpdateNeeded => Brushes.DodgerBlue,
                     eViewCore.eViewUpdateProgressKind.Error => Brushes.Red,
                     _ => Brushes.ForestGreen
                 };
@@ -279,7 +279,7 @@ public partial class updaterModule : Window, System.ComponentModel.INotifyProper
 
         // Auto-close applies only to a visible window built to close itself, and only when there
         // was nothing to update.
-        if (result.Status == eViewCore.eViewUpdateStatus.NoUpdate && showUi && _autoCloseWhenDone)
+        if (result.Status == eViewCore.eViewUpdateStatus.Completed && showUi && _autoCloseWhenDone)
         {
             if (!problemDetected)
             {
@@ -298,7 +298,7 @@ public partial class updaterModule : Window, System.ComponentModel.INotifyProper
         // The apply script has started. The tray icon is disposed on its dispatcher thread, then
         // the process exits so the script can replace the files. A failed tray cleanup is logged
         // and the exit still happens.
-        if (result.Status == eViewCore.eViewUpdateStatus.ScriptStarted)
+        if (result.Status == eViewCore.eViewUpdateStatus.ApplyStarted)
         {
             await global::elmetix.elog.log(elogPrefix, from, "Apply script started by shared updater. Current MyDeskViewer will exit now.",
                     false, nameof(RunUpdateCoreAsync));
