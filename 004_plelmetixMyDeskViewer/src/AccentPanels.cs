@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
+using pl.elmetix.eViewCore;
 
 namespace pl.elmetix.MyDeskViewer;
 

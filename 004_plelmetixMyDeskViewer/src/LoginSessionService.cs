@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -338,6 +339,94 @@ internal static class LoginSessionService
 		}
 	}
 	/// <summary>
+	/// Restores the saved session at start. It is checked with the server once
+	/// SessionValidationInterval has passed since the last check, or sooner when less than
+	/// SessionRenewalThreshold is left; a valid answer carries the server's expiry, which renews
+	/// the saved one. When the server cannot be reached the unexpired session is used offline
+	/// (Offline = true); a session the server refuses is deleted and LoginSessionRequiredException
+	/// is thrown.
+	/// </summary>
+	public static async Task<(LoginSessionInfo Session, bool Offline)> RestoreLocalSessionAsync(
+		CancellationToken cancellationToken)
+	{
+		const string from = nameof(RestoreLocalSessionAsync);
+
+		await SessionValidationLock.WaitAsync(cancellationToken);
+		try
+		{
+			var storedSession = ReadUsableLocalSessionOrThrow();
+			var now = DateTime.UtcNow;
+			if (storedSession.ExpiresAtUtc <= now)
+			{
+				DeleteLocalSession();
+				throw new LoginSessionRequiredException(
+					"The saved eView session has expired. Sign in again.");
+			}
+
+			var offline = false;
+			if (now - storedSession.LastOnlineValidationUtc >= SessionValidationInterval ||
+				storedSession.ExpiresAtUtc - now <= SessionRenewalThreshold)
+			{
+				OnlineValidationResult? validation = null;
+				try
+				{
+					validation = await ValidateSessionOnlineAsync(storedSession, cancellationToken);
+				}
+				catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
+				{
+					offline = true;
+					await LogAsync(from, "Session could not be validated online, using it offline: " + ex.Message);
+				}
+
+				if (validation is { IsValid: false })
+				{
+					DeleteLocalSession();
+					await LogAsync(from, "Saved session refused: " + validation.Reason);
+					throw new LoginSessionRequiredException(validation.Reason);
+				}
+
+				if (validation is not null)
+				{
+					storedSession = storedSession with
+					{
+						UserId = validation.UserId,
+						ExpiresAtUtc = validation.ExpiresAtUtc,
+						LastOnlineValidationUtc = now
+					};
+					SaveLocalSession(storedSession);
+				}
+			}
+
+			await LogAsync(
+				from,
+				$"Saved session restored, userId={storedSession.UserId}, offline={offline}, expiresAtUtc={storedSession.ExpiresAtUtc:O}.");
+
+			return (new LoginSessionInfo(
+				UserId: storedSession.UserId,
+				Email: storedSession.Email,
+				DisplayName: storedSession.DisplayName,
+				ExpiresAtUtc: storedSession.ExpiresAtUtc,
+				RestoredFromLocalSession: true,
+				MfaSetupSuggested: false), offline);
+		}
+		finally
+		{
+			SessionValidationLock.Release();
+		}
+	}
+
+	/// <summary>
+	/// Runs the restore step first, so the relay gets a session that is re-checked on the same
+	/// schedule as at start.
+	/// </summary>
+	public static async Task<ControlSessionCredentials> GetControlSessionCredentialsAsync(
+		CancellationToken cancellationToken)
+	{
+		await RestoreLocalSessionAsync(cancellationToken);
+		return GetControlSessionCredentials();
+	}
+
+	/// <summary>
 	/// The caller owns the returned client and must dispose it.
 	/// </summary>
 	public static api CreateAuthenticatedApi()
@@ -536,8 +625,8 @@ internal static class LoginSessionService
 				elogPrefix,
 				from,
 				message,
-				inputFromDebug: false,
-				inputFromMethod: nameof(LogAsync));
+				logsLocal: false,
+				member: nameof(LogAsync));
 		}
 		catch
 		{

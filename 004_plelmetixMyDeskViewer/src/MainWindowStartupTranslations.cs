@@ -1,4 +1,5 @@
 using System.Text.Json;
+using pl.elmetix.eViewCore;
 
 namespace pl.elmetix.MyDeskViewer
 {

@@ -1,0 +1,20 @@
+namespace pl.elmetix.MyDeskViewer;
+
+/// <summary>
+/// Connect: the remote session window for the selected peer, and the connection survey after it
+/// closes. Left out of the build until RemoteWindow(PeerInfo) is in it (see the csproj).
+/// </summary>
+public partial class MainWindow
+{
+    partial void OpenRemoteSession(PeerInfo peer)
+    {
+        var remote = new RemoteWindow(peer);
+        InputClipboardMenus.Enable(remote);
+        remote.Closed += (_, _) =>
+        {
+            if (ConnectionSurveyWindow.TryReservePrompt())
+                new ConnectionSurveyWindow().ShowDialog();
+        };
+        remote.Show();
+    }
+}
