@@ -55,6 +55,7 @@ namespace pl.elmetix.MyDeskViewer
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
             Background = new SolidColorBrush(Color.FromRgb(241, 245, 242));
             FontFamily = new FontFamily("Segoe UI");
+            InputClipboardMenus.Enable(this);
 
             var layout = new StackPanel { Margin = new Thickness(20) };
             layout.Children.Add(new TextBlock

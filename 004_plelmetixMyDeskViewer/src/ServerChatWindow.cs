@@ -56,6 +56,7 @@ namespace pl.elmetix.MyDeskViewer
             Background = ThemeManager.GetBrush("ThemeSurfaceBrush");
             _chat = new DirectChatPanel(true) { SendAsync = SendMessageAsync };
             Content = _chat;
+            InputClipboardMenus.Enable(this);
             Loaded += (_, _) => { if (_target != null) _ = ConnectViewerAsync(); };
             // Pending sends are failed before the close notice so waiting senders return false
             // right away; CHAT_CLOSE goes out only once a 32-character chat id is known and the

@@ -82,6 +82,7 @@ public partial class updaterModule : Window, System.ComponentModel.INotifyProper
         string version_ = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "0";
         this.Title = "MyDeskViewer/Update " + version_;
         this.DataContext = this;
+        InputClipboardMenus.Enable(this);
 
         _originalAppDir = originalAppDir;
         _autoCloseWhenDone = autoCloseWhenDone;
