@@ -113,6 +113,33 @@ public sealed class EViewApiUpdateManifestResponse
     public List<EViewApiUpdateFileDto> Files { get; set; } = new();
 }
 
+/// <summary>One machine's system details (MachineSystemViewModel.FromDto).</summary>
+public sealed class EViewApiMachineSystemDto
+{
+    public string SystemName { get; set; } = "";
+    public string Frameworks { get; set; } = "";
+    public string Processor { get; set; } = "";
+    public string Disks { get; set; } = "";
+    public string Language { get; set; } = "";
+    public string AzureUser { get; set; } = "";
+    public long MemoryMb { get; set; }
+    public long SystemDriveFreeMb { get; set; }
+    public long UserTempMb { get; set; }
+    public long SystemTempMb { get; set; }
+    public long LastUptimeSeconds { get; set; }
+    public DateTime? StartupUpdatedAtUtc { get; set; }
+    public DateTime? ActivityUpdatedAtUtc { get; set; }
+    public DateTime? StaticCollectedAtUtc { get; set; }
+}
+
+/// <summary>One entry of a machine's activity list (MachineActivityViewItem.FromDto).</summary>
+public sealed class EViewApiMachineActivityEventDto
+{
+    public string EventType { get; set; } = "";
+    public DateTime CreatedAtUtc { get; set; }
+    public long UptimeSeconds { get; set; }
+}
+
 /// <summary>A refused API call: the server's error code (never null) and the HTTP status.</summary>
 public sealed class EViewApiException : Exception
 {

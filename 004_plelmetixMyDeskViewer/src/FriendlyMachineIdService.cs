@@ -113,12 +113,14 @@ namespace pl.elmetix.MyDeskViewer
 
                 var request = new EViewApiFriendlyMachineIdRequest
                 {
-                    OriginalMachineId = original,
+                    MachineId = original,
+                    MachineSecret = LocalMachinePreferences.GetOrCreateMachineSecret(),
                     Language = language
                 };
 
+                using var client = new api();
                 EViewApiFriendlyMachineIdResponse response =
-                    await eViewCore.api.getFriendlyMachineIdAsync(request)
+                    await client.GetFriendlyMachineIdAsync(request, ct)
                         .ConfigureAwait(false);
 
                 string id = response.FriendlyId?.Trim().ToLowerInvariant() ?? "";
