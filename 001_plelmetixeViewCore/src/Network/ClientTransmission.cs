@@ -247,7 +247,7 @@ namespace pl.elmetix.eViewCore.Network
                 {
                     byte[] data = new byte[dxLen];
                     Buffer.BlockCopy(payload, i, data, 0, dxLen);
-                    TileReceived?.Invoke(monitor, cols, col, row, Array.Empty<byte>()); ;
+                    TileReceived?.Invoke(monitor, cols, col, row, data);
                 }
             }
         }
