@@ -3,6 +3,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using pl.elmetix.eViewCore;
 using pl.elmetix.MyDeskViewerSvc;
+using ServiceProgram = pl.elmetix.MyDeskViewerSvc.Program;
 using Xunit;
 
 namespace MyDeskViewer.Tests;
@@ -20,13 +21,13 @@ public class ServiceTests
     public async Task HostStartsWorkerWhichLogsAndStaysUpUntilStopped()
     {
         string dir = TempDir();
-        Program.Settings = new WorkerSettings
+        ServiceProgram.Settings = new WorkerSettings
         {
             WorkingDirectory = Path.Combine(dir, "work"),
             CaptureDirectory = Path.Combine(dir, "capture"),
             LogFilePath = Path.Combine(dir, "log", "svc.log"),
         };
-        using IHost host = Program.BuildHost(Array.Empty<string>());
+        using IHost host = ServiceProgram.BuildHost(Array.Empty<string>());
         await host.StartAsync();
 
         // On Linux the Worker's first Windows call (SystemEvents) throws; its own catch logs it and
@@ -35,13 +36,13 @@ public class ServiceTests
         for (int i = 0; i < 200 && !log.Contains("EXIT ExecuteAsync"); i++)
         {
             await Task.Delay(50);
-            log = File.Exists(Program.Settings.LogFilePath) ? File.ReadAllText(Program.Settings.LogFilePath) : "";
+            log = File.Exists(ServiceProgram.Settings.LogFilePath) ? File.ReadAllText(ServiceProgram.Settings.LogFilePath) : "";
         }
         Assert.Contains("ENTER ExecuteAsync", log);
-        Assert.Contains("Creating WorkingDirectory=" + Program.Settings.WorkingDirectory, log);
+        Assert.Contains("Creating WorkingDirectory=" + ServiceProgram.Settings.WorkingDirectory, log);
         Assert.Contains("FATAL ExecuteAsync exception", log);
-        Assert.True(Directory.Exists(Program.Settings.WorkingDirectory));
-        Assert.True(Directory.Exists(Program.Settings.CaptureDirectory));
+        Assert.True(Directory.Exists(ServiceProgram.Settings.WorkingDirectory));
+        Assert.True(Directory.Exists(ServiceProgram.Settings.CaptureDirectory));
         var lifetime = host.Services.GetRequiredService<IHostApplicationLifetime>();
         Assert.False(lifetime.ApplicationStopping.IsCancellationRequested);
 
