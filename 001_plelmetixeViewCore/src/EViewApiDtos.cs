@@ -113,7 +113,7 @@ public sealed class EViewApiUpdateManifestResponse
     public List<EViewApiUpdateFileDto> Files { get; set; } = new();
 }
 
-/// <summary>A machine's system details as MachineSystemViewModel shows them; no api call returns it yet.</summary>
+/// <summary>One machine's system details (MachineSystemViewModel.FromDto).</summary>
 public sealed class EViewApiMachineSystemDto
 {
     public string SystemName { get; set; } = "";
@@ -132,7 +132,7 @@ public sealed class EViewApiMachineSystemDto
     public DateTime? StaticCollectedAtUtc { get; set; }
 }
 
-/// <summary>One entry of a machine's activity list (MachineActivityViewItem); no api call returns it yet.</summary>
+/// <summary>One entry of a machine's activity list (MachineActivityViewItem.FromDto).</summary>
 public sealed class EViewApiMachineActivityEventDto
 {
     public string EventType { get; set; } = "";

@@ -114,7 +114,7 @@ namespace pl.elmetix.MyDeskViewer
                 var request = new EViewApiFriendlyMachineIdRequest
                 {
                     MachineId = original,
-                    MachineSecret = apiKey,
+                    MachineSecret = LocalMachinePreferences.GetOrCreateMachineSecret(),
                     Language = language
                 };
 
