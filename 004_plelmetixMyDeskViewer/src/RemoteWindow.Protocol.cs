@@ -185,6 +185,8 @@ namespace pl.elmetix.MyDeskViewer
                 _activeOutgoingFileTransferId = transferId;
             }
 
+            // A cancel of an earlier transfer must not keep this one from telling the peer.
+            Interlocked.Exchange( ref _lastFileTransferCancelled, 0 );
             SetFileTransferCancelAvailable( true );
 
             try

@@ -25,10 +25,8 @@ using System.Windows.Interop;
 using System.Windows.Threading;
 using elmetix;
 using pl.elmetix;
-using WpfApp1;
 using MediaPoint = System.Windows.Point;
 using MediaColor = System.Windows.Media.Color;
-using MyDeskViewer;
 using DrawingImage = System.Drawing.Image;
 using DrawingImageFormat = System.Drawing.Imaging.ImageFormat;
 using XmlNode = System.Xml.XmlNode;
@@ -71,14 +69,6 @@ public partial class RemoteWindow : Window
 
 	private long _lastFileTransferUiTick;
 
-	internal Border FileTransferPanel;
-
-	internal ProgressBar FileTransferProgress;
-
-	internal TextBlock FileTransferText;
-
-	internal Button FileTransferCancelButton;
-
 	[DllImport("user32.dll", SetLastError = true)]
 	private static extern bool SetForegroundWindow(IntPtr hWnd);
 
@@ -100,7 +90,7 @@ public partial class RemoteWindow : Window
 
 	private IntPtr _pendingLocalPasteTargetHwnd;
 
-	private static readonly string elogPrefix;
+	private static readonly string elogPrefix = "RemoteWindow";
 
 	private static string TryGetExplorerPathFromShellWindows(IntPtr hwnd)
 	{
@@ -331,7 +321,7 @@ public partial class RemoteWindow : Window
 				}
 				SetFileTransferCancelAvailable(available: false);
 				UpdateFileTransferProgress("File copy did not start", "No response from remote", 1L, 1L);
-				IntPtr remotePasteTarget = _pendingRemotePasteTargetHwnd;
+				IntPtr remotePasteTarget = _pendingLocalPasteTargetHwnd;
 				string error = "Remote host did not send the clipboard files";
 				ClearLocalPasteReplay();
 				if (remotePasteTarget != IntPtr.Zero)
@@ -376,48 +366,6 @@ public partial class RemoteWindow : Window
 		{
 			await Task.Delay(800);
 			Interlocked.Exchange(ref _remoteFileRequestBusy, 0);
-		}
-	}
-
-	private async Task<bool> OpenFolderInExplorerAsync(string folder, string from)
-	{
-		try
-		{
-			if (string.IsNullOrWhiteSpace(folder))
-			{
-				return false;
-			}
-			// Trailing separators are trimmed but a root such as "C:\" (length 3) is kept.
-			// Otherwise "/select," would point at a bare drive name.
-			while (folder.Length > 3 && (folder.EndsWith("\\") || folder.EndsWith("/")))
-			{
-				folder = folder.Substring(0, folder.Length - 1);
-			}
-			if (!Directory.Exists(folder))
-			{
-				return false;
-			}
-			Process process = Process.Start(new ProcessStartInfo
-			{
-				FileName = "explorer.exe",
-				Arguments = "/select,\"" + folder + "\"",
-				UseShellExecute = true,
-				WorkingDirectory = Path.GetDirectoryName(folder)
-			});
-			if (logsLocal)
-			{
-				string text = ((process != null) ? process.Id.ToString() : "null");
-				await elog.log(elogPrefix, from, $"Explorer opened for received folder: {folder}, pid={text}", logsLocal, "OpenFolderInExplorerAsync", omitload: false);
-			}
-			return true;
-		}
-		catch (Exception ex)
-		{
-			if (logsLocal)
-			{
-				await elog.log(elogPrefix, from, "Explorer open failed: " + ex.Message, logsLocal, "OpenFolderInExplorerAsync", omitload: false);
-			}
-			return false;
 		}
 	}
 
@@ -572,6 +520,21 @@ public partial class RemoteWindow : Window
 		}
 		dropped = 0;
 		Interlocked.Exchange(ref _pendingIncomingDirectoryCount, 0);
+		// The binary receivers keep the transfer in _incomingFileTransfers: its open streams are
+		// closed and the transfer dropped, so later chunks of it are ignored.
+		if (_incomingFileTransfers.Remove(transferId, out IncomingFileTransfer binaryTransfer))
+		{
+			foreach (IncomingFileEntry binaryEntry in binaryTransfer.Files.Values)
+			{
+				try
+				{
+					binaryEntry.Stream?.Dispose();
+				}
+				catch
+				{
+				}
+			}
+		}
 		foreach (KeyValuePair<int, TempChunkFile> item in _incomingFiles.ToList())
 		{
 			TempChunkFile value = item.Value;
