@@ -160,8 +160,9 @@ namespace pl.elmetix.MyDeskViewer
 
         private async Task OnSessionAcceptedAsync(int sid, CancellationToken ct, string from)
         {
+            // A repeated ACCEPTED line must not open the UDP sockets twice.
+            if (Interlocked.Exchange(ref _remoteSessionAccepted, 1) != 0) return;
             _currentSid = sid;
-            Interlocked.Exchange(ref _remoteSessionAccepted, 1);
             Volatile.Write(ref _sessionRouteMode, (int)SessionRouteMode.Relay);
             ResetAdaptiveStreamMeasurement();
             SetRemoteSessionGuard(true);
