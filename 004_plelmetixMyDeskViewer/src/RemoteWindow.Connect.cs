@@ -19,14 +19,9 @@ namespace pl.elmetix.MyDeskViewer
             InitializeComponent();
             Title = peer.DisplayName;
             Loaded += (_, _) => _ = ConnectAsync("Loaded");
-            Closed += async (_, _) =>
-            {
-                bool hadSession = Volatile.Read(ref _remoteSessionAccepted) != 0;
-                await StopAsync(from: "Closed");
-                // The survey follows a session that really ran, at most as often as it allows.
-                if (hadSession && ConnectionSurveyWindow.TryReservePrompt())
-                    new ConnectionSurveyWindow().ShowDialog();
-            };
+            // The connection survey after the session is shown by the shell's Connect
+            // (MainWindow.OpenRemoteSession) when this window has closed.
+            Closed += async (_, _) => await StopAsync(from: "Closed");
         }
 
         /// <summary>
