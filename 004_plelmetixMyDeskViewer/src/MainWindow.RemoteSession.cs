@@ -2,7 +2,7 @@ namespace pl.elmetix.MyDeskViewer;
 
 /// <summary>
 /// Connect: the remote session window for the selected peer, and the connection survey after it
-/// closes. Left out of the build until RemoteWindow(PeerInfo) is in it (see the csproj).
+/// closes.
 /// </summary>
 public partial class MainWindow
 {
