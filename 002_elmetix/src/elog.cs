@@ -9,7 +9,8 @@ public static class elog
 {
     private static int _appliedLocalPort;
 
-    public static Task log(string prefix, string from, string msg, bool logsLocal = false, string member = "", bool omitload = false)
+    /// <summary>inputFromDebug also writes the record to the local trace; inputFromMethod names the member; omitload leaves out the process load.</summary>
+    public static Task log(string prefix, string from, string msg, bool inputFromDebug = false, string inputFromMethod = "", bool omitload = false)
     {
         try
         {
@@ -22,14 +23,14 @@ public static class elog
                 ["prefix"] = prefix,
                 ["from"] = from,
                 ["msg"] = msg,
-                ["member"] = member,
+                ["member"] = inputFromMethod,
                 ["machine"] = Environment.MachineName,
                 ["pid"] = Environment.ProcessId,
                 ["version"] = tools.version2
             };
             if (!omitload) record["workingSetMb"] = Environment.WorkingSet / (1024 * 1024);
             string json = JsonSerializer.Serialize(record);
-            if (logsLocal) System.Diagnostics.Trace.WriteLine(json);
+            if (inputFromDebug) System.Diagnostics.Trace.WriteLine(json);
             elogService.TryEnqueue(json);
         }
         catch (Exception ex)

@@ -625,8 +625,8 @@ internal static class LoginSessionService
 				elogPrefix,
 				from,
 				message,
-				logsLocal: false,
-				member: nameof(LogAsync));
+				inputFromDebug: false,
+				inputFromMethod: nameof(LogAsync));
 		}
 		catch
 		{
