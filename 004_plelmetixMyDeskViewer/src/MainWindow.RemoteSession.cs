@@ -12,7 +12,7 @@ public partial class MainWindow
         InputClipboardMenus.Enable(remote);
         remote.Closed += (_, _) =>
         {
-            if (ConnectionSurveyWindow.TryReservePrompt())
+            if (remote.HadSession && ConnectionSurveyWindow.TryReservePrompt())
                 new ConnectionSurveyWindow().ShowDialog();
         };
         remote.Show();

@@ -39,6 +39,9 @@ namespace pl.elmetix.MyDeskViewer
         private bool _transportModeResolved;
         private int _controlConnectionGeneration;
         private int _remoteSessionAccepted;
+
+        /// <summary>True once the peer accepted a session in this window; the shell asks for the survey only then.</summary>
+        internal bool HadSession { get; private set; }
         private int _connectRequestAck;
         private int _connectFallbackSent;
         private int _desktopSwitchDeviceFallbackSent;
@@ -162,6 +165,7 @@ namespace pl.elmetix.MyDeskViewer
         {
             // A repeated ACCEPTED line must not open the UDP sockets twice.
             if (Interlocked.Exchange(ref _remoteSessionAccepted, 1) != 0) return;
+            HadSession = true;
             _currentSid = sid;
             Volatile.Write(ref _sessionRouteMode, (int)SessionRouteMode.Relay);
             ResetAdaptiveStreamMeasurement();
