@@ -85,8 +85,7 @@ public partial class MainWindow : Window
         Application.Current?.MainWindow is MainWindow main ? main.LoadPeersAsync(from) : Task.CompletedTask;
 
     /// <summary>
-    /// The remote session window for a peer (MainWindow.RemoteSession.cs); without that file the
-    /// Connect button does nothing.
+    /// The remote session window for a peer (MainWindow.RemoteSession.cs).
     /// </summary>
     partial void OpenRemoteSession(PeerInfo peer);
 

@@ -55,6 +55,8 @@ namespace pl.elmetix.MyDeskViewer
                         break;
                     else if (line.StartsWith("ERROR AUTH", StringComparison.OrdinalIgnoreCase))
                         throw new UnauthorizedAccessException("Relay authentication failed.");
+                    else
+                        TryReadRelayInfoLine(line);
                 }
                 await SendLineAsync("ROLE client");
                 await SendLineAsync("NAME " + Environment.MachineName.ToLowerInvariant());

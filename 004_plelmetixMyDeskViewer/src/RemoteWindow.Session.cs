@@ -42,6 +42,9 @@ namespace pl.elmetix.MyDeskViewer
 
         /// <summary>True once the peer accepted a session in this window; the shell asks for the survey only then.</summary>
         internal bool HadSession { get; private set; }
+
+        private static int _activeSessionWindows;
+        private bool _sessionGuardSet;
         private int _connectRequestAck;
         private int _connectFallbackSent;
         private int _desktopSwitchDeviceFallbackSent;
@@ -93,6 +96,19 @@ namespace pl.elmetix.MyDeskViewer
         /// </summary>
         private readonly HashSet<int> _pressedKeys = new HashSet<int>();
 
+        /// <summary>HELLO gives this client's relay id, INFO UDP_PORT the relay's UDP port; both can come before OK AUTH.</summary>
+        private bool TryReadRelayInfoLine(string line)
+        {
+            string[] parts = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (line.StartsWith("HELLO ", StringComparison.Ordinal) && parts.Length >= 2 && int.TryParse(parts[1], out int id))
+                _myId = id;
+            else if (line.StartsWith("INFO UDP_PORT ", StringComparison.Ordinal) && parts.Length >= 3 && int.TryParse(parts[2], out int port))
+                _udpPort = port;
+            else
+                return false;
+            return true;
+        }
+
         private async Task SendLineAsync(string line)
         {
             StreamWriter writer = _writer;
@@ -110,22 +126,14 @@ namespace pl.elmetix.MyDeskViewer
         {
             while (!ct.IsCancellationRequested)
             {
-                string line = await _reader.ReadLineAsync(ct);
-                if (line == null) return;
+                string line = await _reader.ReadLineAsync(ct) ?? throw new IOException("Relay server disconnected.");
 
                 if (line.StartsWith("SVPING ", StringComparison.OrdinalIgnoreCase))
                 {
                     await SendLineAsync("SVPONG " + line[7..].Trim());
                 }
-                else if (line.StartsWith("HELLO ", StringComparison.Ordinal))
+                else if (TryReadRelayInfoLine(line))
                 {
-                    string[] parts = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                    if (parts.Length >= 2 && int.TryParse(parts[1], out int id)) _myId = id;
-                }
-                else if (line.StartsWith("INFO UDP_PORT ", StringComparison.Ordinal))
-                {
-                    string[] parts = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                    if (parts.Length >= 3 && int.TryParse(parts[2], out int port)) _udpPort = port;
                 }
                 else if (line.StartsWith("SESSION ", StringComparison.Ordinal))
                 {
@@ -167,6 +175,8 @@ namespace pl.elmetix.MyDeskViewer
             if (Interlocked.Exchange(ref _remoteSessionAccepted, 1) != 0) return;
             HadSession = true;
             _currentSid = sid;
+            // As ClientTransmission.AcceptCurrentSessionAsync: the relay forwards packets only after it.
+            await SendLineAsync("ACCEPT " + sid);
             Volatile.Write(ref _sessionRouteMode, (int)SessionRouteMode.Relay);
             ResetAdaptiveStreamMeasurement();
             SetRemoteSessionGuard(true);
@@ -288,7 +298,9 @@ namespace pl.elmetix.MyDeskViewer
                             _ = TrySendLocalClipboardFilesToRemoteAsync(from, force: true);
                         break;
                     case 95:
-                        _ = TrySendLocalClipboardFilesToRemoteAsync(from, force: true);
+                        // A single byte asks for the clipboard files; [95, 1, ...] is a paste restore.
+                        if (payload.Length == 1)
+                            _ = TrySendLocalClipboardFilesToRemoteAsync(from, force: true);
                         break;
                 }
             }
@@ -483,6 +495,11 @@ namespace pl.elmetix.MyDeskViewer
         /// </summary>
         private void SetRemoteSessionGuard(bool active)
         {
+            // One marker serves the process: it is cleared when its last session window stops.
+            if (active == _sessionGuardSet) return;
+            _sessionGuardSet = active;
+            int open = active ? Interlocked.Increment(ref _activeSessionWindows) : Interlocked.Decrement(ref _activeSessionWindows);
+            if (!active && open > 0) return;
             try
             {
                 global::pl.elmetix.eViewCore.eViewRemoteSessionState.SetActive(_currentSid, active);

@@ -445,7 +445,16 @@ public partial class RemoteWindow : Window
 					{
 					}
 				}
-				await CancelIncomingFileTransferAsync(incomingId, "cancel-button", "FileTransferCancel_Click");
+				// The receive loop works on the same transfers under _rxLock.
+				await _rxLock.WaitAsync();
+				try
+				{
+					await CancelIncomingFileTransferAsync(incomingId, "cancel-button", "FileTransferCancel_Click");
+				}
+				finally
+				{
+					_rxLock.Release();
+				}
 			}
 			ClearRemotePasteAfterClipboardApply();
 			ClearLocalPasteReplay();

@@ -8,5 +8,5 @@ internal static class UpdateService
 {
     public static string GetCurrentApiKey() => LocalMachinePreferences.GetOrCreateMachineSecret();
 
-    public static string GetCurrentLanguage() => LanguageSettings.CurrentCode;
+    public static string GetCurrentLanguage() => LanguageSettings.CurrentCode.Split('-')[0];
 }
