@@ -12,6 +12,8 @@ internal static class TestSettings
     internal static void PointAtThisMachine()
     {
         global::elmetix.eSettings.logLocalReceiverPort = 34871;
+        // Any statistic or record before the first elog.log goes to this machine too.
+        global::elmetix.elogService.ConfigureLocalReceiver(34871);
         global::elmetix.secData.eViewApiHost = "localhost";
         global::elmetix.secData.eViewApiUrl = "http://127.0.0.1:9/";
         global::elmetix.secData.serverHost = "127.0.0.1";

@@ -131,8 +131,9 @@ public sealed class api : IDisposable
             if (error.RootElement.TryGetProperty("code", out JsonElement c) && c.GetString() is { Length: > 0 } serverCode) code = serverCode;
             if (error.RootElement.TryGetProperty("error", out JsonElement e) && e.GetString() is { Length: > 0 } serverMessage) message = serverMessage;
         }
-        catch (JsonException)
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException)
         {
+            // No JSON error body: the status gives the code.
         }
         HttpStatusCode status = response.StatusCode;
         response.Dispose();

@@ -7,6 +7,7 @@ namespace elmetix;
 /// </summary>
 public static class elog
 {
+    private static readonly object Gate = new();
     private static int _appliedLocalPort;
 
     /// <summary>inputFromDebug also writes the record to the local trace; inputFromMethod names the member; omitload leaves out the process load.</summary>
@@ -15,7 +16,18 @@ public static class elog
         try
         {
             int port = eSettings.logLocalReceiverPort;
-            if (port > 0 && Interlocked.Exchange(ref _appliedLocalPort, port) != port) elogService.ConfigureLocalReceiver(port);
+            // The receiver is set before the port counts as applied, so no record leaves for the default host first.
+            if (port > 0 && Volatile.Read(ref _appliedLocalPort) != port)
+            {
+                lock (Gate)
+                {
+                    if (_appliedLocalPort != port)
+                    {
+                        elogService.ConfigureLocalReceiver(port);
+                        Volatile.Write(ref _appliedLocalPort, port);
+                    }
+                }
+            }
 
             var record = new Dictionary<string, object?>
             {

@@ -20,7 +20,7 @@ public static class settingsFile
         Values.Value.TryGetValue(key, out JsonElement value) && value.ValueKind == JsonValueKind.String ? value.GetString()! : fallback;
 
     public static int Get(string key, int fallback) =>
-        Values.Value.TryGetValue(key, out JsonElement value) && value.TryGetInt32(out int number) ? number : fallback;
+        Values.Value.TryGetValue(key, out JsonElement value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out int number) ? number : fallback;
 
     private static Dictionary<string, JsonElement> Load()
     {

@@ -33,7 +33,7 @@ public static class tools
                 if (excludeCurrent && p.Id == Environment.ProcessId) continue;
                 string? path = null;
                 try { path = p.MainModule?.FileName; } catch { }
-                if (path is null || string.Equals(Path.GetFullPath(path), Path.GetFullPath(exePath), StringComparison.OrdinalIgnoreCase)) return true;
+                if (path is not null && string.Equals(Path.GetFullPath(path), Path.GetFullPath(exePath), StringComparison.OrdinalIgnoreCase)) return true;
             }
         }
         return false;
@@ -50,7 +50,8 @@ public static class tools
                 try
                 {
                     p.Kill(true);
-                    await p.WaitForExitAsync(new CancellationTokenSource(5000).Token);
+                    using var wait = new CancellationTokenSource(5000);
+                    await p.WaitForExitAsync(wait.Token);
                     await elog.log(elogPrefix, from, $"Killed {processName} pid={p.Id}");
                 }
                 catch (Exception ex)

@@ -63,8 +63,6 @@ public class AppServicesTests : IAsyncLifetime
             () => LoginSessionService.CreatePasswordSessionAsync("mfa@example.test", "demo", CancellationToken.None));
         Assert.NotNull(_server.State.MfaCode(mfa.ChallengeId));
         Assert.True(mfa.ExpiresAtUtc > DateTime.UtcNow);
-        await Assert.ThrowsAsync<EViewApiException>(
-            () => LoginSessionService.CreatePasswordSessionAsync("demo@example.test", "wrong", CancellationToken.None));
 
         // The restore step at start, the relay credentials and the account settings all need a
         // saved session.

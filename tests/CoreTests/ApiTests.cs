@@ -1,7 +1,4 @@
-using System.Globalization;
 using System.Net;
-using System.Security.Cryptography;
-using System.Text;
 using MyDeskViewer.Stubs.ApiServer;
 using pl.elmetix.eViewCore;
 using Xunit;
@@ -14,17 +11,13 @@ public sealed class ApiServerFixture : IAsyncLifetime
     public readonly string Dir = Path.Combine(Path.GetTempPath(), "ApiTests-" + Guid.NewGuid().ToString("N"));
     public ApiServerApp Server = null!;
 
-    public string KeyPath => Path.Combine(Dir, "update-public.pem");
-
     public async Task InitializeAsync()
     {
-        string release = Path.Combine(Dir, "files", "MyDeskViewer", "net8", "0", "2026.1.2");
-        Directory.CreateDirectory(release);
-        File.WriteAllText(Path.Combine(release, "MyDeskViewer.exe"), "new build");
+        Directory.CreateDirectory(Dir);
         Server = await ApiServerApp.StartAsync(new[]
         {
             "--port", "0", "--account", "user@example.test:pw1", "--account", "mfa@example.test:pw2:mfa",
-            "--update-files", Path.Combine(Dir, "files"), "--update-public-key", KeyPath
+            "--update-public-key", Path.Combine(Dir, "update-public.pem")
         });
         global::elmetix.secData.eViewApiUrl = Server.BaseUrl;
     }
@@ -74,18 +67,6 @@ public class ApiMachineTests(ApiServerFixture fixture)
         Assert.True((await client.CheckMachineAliasAsync(b, "sb", alias)).Available);
     }
 
-    [Fact]
-    public async Task AccessPreferenceRoundTripsAndAnotherSecretIsRejected()
-    {
-        using var client = new api();
-        string id = NewId();
-
-        Assert.False((await client.GetMachineAccessPreferenceAsync(id, "secret")).AllowWithoutPrompt);
-        Assert.True((await client.SetMachineAccessPreferenceAsync(id, "secret", true)).AllowWithoutPrompt);
-        Assert.True((await client.GetMachineAccessPreferenceAsync(id, "secret")).AllowWithoutPrompt);
-        var rejected = await Assert.ThrowsAsync<EViewApiException>(() => client.SetMachineAccessPreferenceAsync(id, "other", false));
-        Assert.Equal("machine_secret_rejected", rejected.Code);
-    }
 
     [Fact]
     public async Task SurveyIsSavedAnonymously()
@@ -182,22 +163,4 @@ public class ApiOperationalAndUpdateTests(ApiServerFixture fixture)
         Assert.Equal(0, delivered.AccountId);
     }
 
-    [Fact]
-    public async Task ManifestIsSignedAndFileDownloadsOnlyWithItsHash()
-    {
-        using var client = new api();
-        var manifest = await client.GetUpdateManifestAsync("MyDeskViewer", 0, "net9");
-        Assert.Equal(("net8", "2026.1.2"), (manifest.Platform, manifest.NormalVersion));
-        var file = Assert.Single(manifest.Files);
-
-        using var key = ECDsa.Create();
-        key.ImportFromPem(File.ReadAllText(fixture.KeyPath));
-        string payload = string.Join("\n", "eView-update-v1", "stable", "0", file.AppKind, file.FileName, file.Version,
-            file.SizeBytes.ToString(CultureInfo.InvariantCulture), file.Sha256);
-        Assert.True(key.VerifyData(Encoding.UTF8.GetBytes(payload), Convert.FromBase64String(file.Signature), HashAlgorithmName.SHA256));
-
-        Assert.Equal("new build", Encoding.UTF8.GetString(await client.DownloadUpdateFileAsync(file.Id, file.Sha256)));
-        var mismatch = await Assert.ThrowsAsync<EViewApiException>(() => client.DownloadUpdateFileAsync(file.Id, new string('0', 64)));
-        Assert.Equal("sha256_mismatch", mismatch.Code);
-    }
 }

@@ -48,6 +48,7 @@ public class ServiceTests
 
         await host.StopAsync().WaitAsync(TimeSpan.FromSeconds(10));
         Assert.True(lifetime.ApplicationStopped.IsCancellationRequested);
+        Directory.Delete(dir, true);
     }
 
     [Fact]

@@ -70,7 +70,7 @@ public sealed class UpdateTests : IAsyncLifetime
 
         string script = log.Single(x => x.StartsWith("Apply script created: ")).Substring("Apply script created: ".Length);
         string text = File.ReadAllText(script);
-        Directory.Delete(Path.GetDirectoryName(script)!, true);
+        File.Delete(script);
         Assert.Contains("move /y \"" + staged + "\" \"" + Path.Combine(appDir, "MyDeskViewer.exe") + "\"", text);
         Assert.Contains("sc start \"MyDeskViewerSvc\"", text);
     }
