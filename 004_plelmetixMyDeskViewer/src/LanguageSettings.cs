@@ -12,8 +12,6 @@ internal static class LanguageSettings
 
     public static event Action<string> LanguageChanged;
 
-    public static string Current => _current;
-
     /// <summary>
     /// The code the texts are read in: the chosen language, or the display language for "system".
     /// </summary>
