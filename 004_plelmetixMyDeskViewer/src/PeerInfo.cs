@@ -6,7 +6,7 @@ namespace pl.elmetix.MyDeskViewer;
 public sealed class PeerInfo
 {
     public long Id { get; set; }
-    /// <summary>The peer's machine id, which the relay connects to.</summary>
+    /// <summary>The peer's machine id (the API's MachineId); the relay is asked for Id.</summary>
     public string DeviceId { get; set; } = "";
     /// <summary>The peer's local user (the API's UserMachine).</summary>
     public string Login { get; set; } = "";

@@ -184,7 +184,10 @@ namespace pl.elmetix.MyDeskViewer
             if (_udpPort > 0)
             {
                 // The relay's UDP port is on the host the control connection reached.
-                _udpServerEp = new IPEndPoint(((IPEndPoint)_tcp.Client.RemoteEndPoint).Address, _udpPort);
+                // A dual-mode socket reports an IPv4 host as ::ffff:a.b.c.d, which an IPv6 UDP socket cannot reach.
+                IPAddress relayAddress = ((IPEndPoint)_tcp.Client.RemoteEndPoint).Address;
+                if (relayAddress.IsIPv4MappedToIPv6) relayAddress = relayAddress.MapToIPv4();
+                _udpServerEp = new IPEndPoint(relayAddress, _udpPort);
                 _udp = new UdpClient(_udpServerEp.AddressFamily);
                 // An empty payload registers this socket with the relay for the session.
                 await SendUdpWithSidAsync(Array.Empty<byte>());

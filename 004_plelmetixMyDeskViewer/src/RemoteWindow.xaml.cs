@@ -529,15 +529,20 @@ public partial class RemoteWindow : Window
 		}
 		dropped = 0;
 		Interlocked.Exchange(ref _pendingIncomingDirectoryCount, 0);
-		// The binary receivers keep the transfer in _incomingFileTransfers: its open streams are
-		// closed and the transfer dropped, so later chunks of it are ignored.
+		// The binary receivers keep the transfer in _incomingFileTransfers: the files still open
+		// are closed and deleted, and the transfer dropped, so later chunks of it are ignored.
 		if (_incomingFileTransfers.Remove(transferId, out IncomingFileTransfer binaryTransfer))
 		{
 			foreach (IncomingFileEntry binaryEntry in binaryTransfer.Files.Values)
 			{
+				if (binaryEntry.Stream == null)
+				{
+					continue;
+				}
 				try
 				{
-					binaryEntry.Stream?.Dispose();
+					binaryEntry.Stream.Dispose();
+					File.Delete(binaryEntry.LocalPath);
 				}
 				catch
 				{
