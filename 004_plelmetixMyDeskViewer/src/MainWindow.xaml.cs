@@ -47,10 +47,6 @@ public partial class MainWindow : Window
     private readonly TextBlock _mouseSpeedStatus = new() { FontSize = 11 };
     private readonly TextBlock _languageTitle = new() { FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 16, 0, 4) };
     private readonly ComboBox _language = new() { Width = 240, HorizontalAlignment = HorizontalAlignment.Left };
-    private readonly TextBlock _machinePasswordTitle = new() { FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 16, 0, 4) };
-    private readonly TextBlock _machinePasswordState = new() { FontSize = 11, TextWrapping = TextWrapping.Wrap };
-    private readonly Button _generatePassword = new() { Padding = new Thickness(10, 3, 10, 3), Margin = new Thickness(0, 4, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
-    private readonly TextBox _generatedPassword = new() { IsReadOnly = true, Width = 120, Margin = new Thickness(0, 4, 0, 0), HorizontalAlignment = HorizontalAlignment.Left, Visibility = Visibility.Collapsed };
     private bool _signedIn;
     private bool _allowLoaded;
     private bool _loadingLanguage;
@@ -69,7 +65,6 @@ public partial class MainWindow : Window
         ShowSignedOut();
         LanguageSettings.LanguageChanged += _ => Dispatcher.BeginInvoke(UpdateTexts);
         FriendlyMachineIdService.Changed += () => Dispatcher.BeginInvoke(ShowMachineId);
-        LocalMachinePreferences.Changed += () => Dispatcher.BeginInvoke(ShowMachinePasswordState);
         Closing += (_, e) =>
         {
             if (AllowClose) return;
@@ -150,10 +145,7 @@ public partial class MainWindow : Window
         _allowWithoutPrompt.Content = Localization.Get("AllowWithoutPrompt");
         _mouseSpeedTitle.Text = Localization.Get("RemoteMouseSpeed");
         _languageTitle.Text = Localization.Get("InterfaceLanguage");
-        _machinePasswordTitle.Text = Localization.Get("LocalMachineSettingsTitle");
-        _generatePassword.Content = Localization.Get("GeneratePassword");
         ShowMachineId();
-        ShowMachinePasswordState();
     }
 
     private void ShowMachineId() => MachineIdText.Text = FriendlyMachineIdService.GetDisplayId();
@@ -291,21 +283,8 @@ public partial class MainWindow : Window
         SettingsPanel.Children.Add(_languageTitle);
         SettingsPanel.Children.Add(_language);
 
-        _generatePassword.Click += (_, _) =>
-        {
-            _generatedPassword.Text = LocalMachinePreferences.GenerateMachinePassword();
-            _generatedPassword.Visibility = Visibility.Visible;
-        };
-        SettingsPanel.Children.Add(_machinePasswordTitle);
-        SettingsPanel.Children.Add(_machinePasswordState);
-        SettingsPanel.Children.Add(_generatePassword);
-        SettingsPanel.Children.Add(_generatedPassword);
-
         SettingsPanel.Children.Add(new AccentColorSettingsPanel());
     }
-
-    private void ShowMachinePasswordState() =>
-        _machinePasswordState.Text = Localization.Get(LocalMachinePreferences.MachinePasswordSet ? "LocalMachinePasswordIsSet" : "LocalMachinePasswordNotSet");
 
     private async Task LoadAllowWithoutPromptAsync()
     {
