@@ -11,9 +11,13 @@ internal static class TestSettings
     [ModuleInitializer]
     internal static void PointAtThisMachine()
     {
-        global::elmetix.eSettings.logLocalReceiverPort = 34871;
+        // A port free at the start, not a fixed one that another program may hold without answering.
+        int logPort;
+        using (var probe = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0)))
+            logPort = ((System.Net.IPEndPoint)probe.Client.LocalEndPoint!).Port;
+        global::elmetix.eSettings.logLocalReceiverPort = logPort;
         // Any statistic or record before the first elog.log goes to this machine too.
-        global::elmetix.elogService.ConfigureLocalReceiver(34871);
+        global::elmetix.elogService.ConfigureLocalReceiver(logPort);
         global::elmetix.secData.eViewApiHost = "localhost";
         global::elmetix.secData.eViewApiUrl = "http://127.0.0.1:9/";
         global::elmetix.secData.serverHost = "127.0.0.1";

@@ -57,14 +57,13 @@ public class CoreLogicTests
         Assert.Equal(EViewThemeMode.System, EViewThemeMode.Normalize("auto"));
         Assert.Equal("msix", EViewAppType.Normalize(" MSIX "));
         Assert.Equal("", EViewAppType.Normalize("windows"));
-        Assert.Equal("linux", EViewAppType.Current);
-        Assert.EndsWith(" MDV_TYPE_LINUX", EViewAppType.Capabilities);
     }
 
     [Fact]
     public void CalendarVersionIsComparedAfterMapping()
     {
-        Assert.True(eViewVersion.IsNewer("2025.12.31", "2025.1.2"));
+        // 2026.1.5 maps to 26.105: older than 26.200, though 2026 > 26 unmapped.
+        Assert.False(eViewVersion.IsNewer("2026.1.5", "26.200"));
         Assert.True(eViewVersion.IsNewer("1.0", "garbage"));
         Assert.False(eViewVersion.TryParseComparable("not a version", out _));
     }

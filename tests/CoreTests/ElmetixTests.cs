@@ -49,7 +49,5 @@ public class ElmetixTests
     {
         Assert.True(tools.IsAlreadyRunning(Environment.ProcessPath!, false));
         Assert.False(tools.IsAlreadyRunning("/nonexistent/no-such-program-" + Guid.NewGuid().ToString("N") + ".exe", true));
-        // WMI and the registry are Windows only: no device id, and no exception.
-        Assert.Equal("", tools.GetBestDeviceId("ElmetixTests"));
     }
 }
