@@ -60,7 +60,6 @@ public static class eViewUpdateManager
         CancellationToken cancellationToken = default)
     {
         int requestedUpdateType = eViewUpdatePreference.Normalize(updateType);
-        string markerPath = GetMarkerPath(requestedUpdateType);
 
         if (!TryNormalizeAppDirectory(appDir, out string normalizedAppDir, out string appDirError))
         {
@@ -74,6 +73,7 @@ public static class eViewUpdateManager
 
         eViewDotNetRuntimeState runtimeState = eViewUpdatePreference.DetectDotNetRuntimeForUpdate();
         string preferredPlatform = eViewUpdatePreference.DeterminePreferredPlatform(requestedUpdateType, runtimeState);
+        string markerPath = GetMarkerPath(requestedUpdateType, preferredPlatform);
         if (preferredPlatform != "net9")
         {
             await LogAsync(
@@ -574,8 +574,9 @@ public static class eViewUpdateManager
         eViewUpdateCallbacks? callbacks,
         CancellationToken cancellationToken)
     {
-        string scriptDir = Path.Combine(Path.GetTempPath(), "MyDeskViewerUpd");
-        Directory.CreateDirectory(scriptDir);
+        // A new folder with a random name for each script, made by this process, so no other user
+        // can have made the folder or the script first.
+        string scriptDir = Directory.CreateTempSubdirectory("MyDeskViewerUpd").FullName;
         string scriptPath = Path.Combine(scriptDir, "apply-eview-update-" + DateTime.Now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture) + ".cmd");
 
         var script = new StringBuilder();

@@ -22,12 +22,19 @@ public static class eViewVersion
         var build = version.Build < 0 ? 0 : version.Build;
         var revision = version.Revision < 0 ? 0 : version.Revision;
         // The calendar form is recognised only when the year is 2000 to 2099, month 1 to 12 and
-        // day 1 to 31.
+        // day 1 to 31: as yyyy.m.d, or as yyyy.mmdd.0.
         if (version.Major is >= 2000 and <= 2099
             && version.Minor is >= 1 and <= 12
             && build is >= 1 and <= 31)
         {
             return new Version(version.Major % 100, version.Minor * 100 + build, revision, 0);
+        }
+        if (version.Major is >= 2000 and <= 2099
+            && version.Minor / 100 is >= 1 and <= 12
+            && version.Minor % 100 is >= 1 and <= 31
+            && build == 0)
+        {
+            return new Version(version.Major % 100, version.Minor, revision, 0);
         }
         return new Version(version.Major, version.Minor, build, revision);
     }

@@ -64,6 +64,8 @@ public class CoreLogicTests
     {
         // 2026.1.5 maps to 26.105: older than 26.200, though 2026 > 26 unmapped.
         Assert.False(eViewVersion.IsNewer("2026.1.5", "26.200"));
+        // The yyyy.mmdd.0 form maps to yy.mmdd.0.0 as well.
+        Assert.False(eViewVersion.IsNewer("2026.1213.0", "26.1214"));
         Assert.True(eViewVersion.IsNewer("1.0", "garbage"));
         Assert.False(eViewVersion.TryParseComparable("not a version", out _));
     }

@@ -1,4 +1,6 @@
 using System.Buffers.Binary;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using MyDeskViewer.Stubs.Relay;
 using pl.elmetix.eViewCore.Network;
@@ -53,6 +55,27 @@ public class RelayTests
         await viewer.AcceptCurrentSessionAsync();
         Assert.Equal($"ACCEPT {sid}", await SenderLineAsync(sender));
         return (relay, sender, viewer, sid);
+    }
+
+    [Fact]
+    public async Task SenderReconnectThatGetsNoIdFails()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        using var sender = new TransmissionClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, true);
+        var first = Task.Run(async () =>
+        {
+            var client = await listener.AcceptTcpClientAsync();
+            await client.GetStream().WriteAsync("HELLO 7\nINFO UDP_PORT 9\n"u8.ToArray());
+            return client;
+        });
+        Assert.True(await sender.ConnectAsync().WaitAsync(Wait));
+        (await first).Dispose();
+
+        // The server closes the second connection before it sends an id.
+        var second = Task.Run(async () => (await listener.AcceptTcpClientAsync()).Dispose());
+        Assert.False(await sender.ConnectAsync().WaitAsync(Wait));
+        await second;
     }
 
     [Fact]

@@ -70,7 +70,11 @@ public sealed class UpdateTests : IAsyncLifetime
 
         string script = log.Single(x => x.StartsWith("Apply script created: ")).Substring("Apply script created: ".Length);
         string text = File.ReadAllText(script);
-        File.Delete(script);
+        // The script's folder is made new for this update, and only its owner may write in it.
+        string scriptDir = Path.GetDirectoryName(script)!;
+        if (!OperatingSystem.IsWindows())
+            Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute, File.GetUnixFileMode(scriptDir));
+        Directory.Delete(scriptDir, true);
         Assert.Contains("move /y \"" + staged + "\" \"" + Path.Combine(appDir, "MyDeskViewer.exe") + "\"", text);
         Assert.Contains("sc start \"MyDeskViewerSvc\"", text);
     }

@@ -274,7 +274,7 @@ namespace pl.elmetix.eViewCore.Network
             try { _tcp?.Close(); } catch { }
             // With these fields null, the send methods return early until the next connect.
             _reader = null; _writer = null; _ns = null; _tcp = null;
-            _currentSid = 0;
+            _currentSid = 0; _myId = -1;
         }
         public void Dispose() => DisconnectAsync("Dispose");
     }

@@ -123,8 +123,9 @@ namespace pl.elmetix.eViewCore.Network
             await elog.log(elogPrefix, from, $"DisconnectInternalAsync", false, $"DisconnectInternalAsync");
             try { _ns?.Close(); } catch { }
             try { _tcp?.Close(); } catch { }
-            // The session id returns to 0, while the client id and the UDP port keep their values.
-            _ns = null; _tcp = null; _writer = null; _reader = null; _sid = 0;
+            // The session id, the client id and the UDP port are reset, so a reconnect waits for
+            // the new ones.
+            _ns = null; _tcp = null; _writer = null; _reader = null; _sid = 0; _myId = -1; _udpPort = 0;
         }
 
         public async Task DisconnectAsync()
