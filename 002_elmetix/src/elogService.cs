@@ -40,7 +40,7 @@ public static class elogService
 
     public static void Configure(string host = "api.elmetix.example", int port = 34871)
     {
-        lock (Sync) { _host = "api.elmetix.example"; _port = port; }
+        lock (Sync) { _host = host; _port = port; }
         Start();
     }
 

@@ -19,6 +19,14 @@ public class ElmetixTests
         var datagram = await receiver.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(40));
         Assert.Equal(22, datagram.Buffer[0]);
         Assert.Equal(0xFE, datagram.Buffer[1]);
+
+        // Configure sends to the host it is given. The silent receiver is closed, so the
+        // handshake with it fails and the sender connects again.
+        using var named = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        elogService.Configure("localhost", ((IPEndPoint)named.Client.LocalEndPoint!).Port);
+        receiver.Dispose();
+        datagram = await named.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(40));
+        Assert.Equal(22, datagram.Buffer[0]);
     }
 
     [Fact]
