@@ -216,12 +216,12 @@ namespace pl.elmetix.MyDeskViewer {
                     int target = Math.Max(
                         MinimumAutomaticProfileId,
                         currentProfileId - 1);
-                    // A downgrade sets the ceiling to the level just left, so a later probe
-                    // targets that same level again. Going from P6 to P5 makes the ceiling P6, and
-                    // the next probe is P7 only after that P6 level has been confirmed.
+                    // A downgrade sets the ceiling to the level now used, so a later probe
+                    // targets the level just left again. Going from P6 to P5 makes the ceiling P5,
+                    // and the next probe is P6.
                     _confirmedStableCeilingProfileId = Math.Max(
                         MinimumAutomaticProfileId,
-                        target + 1);
+                        target);
                     _lastProfileChangeTick = nowTick;
                     ResetWindows();
                     LastStatusText = BuildStatusText(
@@ -262,7 +262,7 @@ namespace pl.elmetix.MyDeskViewer {
                         currentProfileId - 1);
                     _confirmedStableCeilingProfileId = Math.Max(
                         MinimumAutomaticProfileId,
-                        target + 1);
+                        target);
                     _lastProfileChangeTick = nowTick;
                     ResetWindows();
                     LastStatusText = BuildStatusText(

@@ -45,7 +45,8 @@ internal static class DirectChatProtocol
         safeName = safeName.Replace('\r', ' ').Replace('\n', ' ').Replace(']', ' ');
         if (safeName.Length > 64)
         {
-            safeName = safeName.Substring(0, 64);
+            // A pair split at the cut would leave a lone surrogate that CreateMessage refuses.
+            safeName = safeName.Substring(0, char.IsHighSurrogate(safeName[63]) ? 63 : 64);
         }
 
         var label = $"[From: {safeName}]\n";

@@ -171,13 +171,14 @@ namespace pl.elmetix.MyDeskViewer
         public static bool AdoptLanguageIfUnset(string language)
         {
             var normalized = LanguageSettings.Normalize(language);
+            // Checked and saved under one lock, so a language the user saves meanwhile is not
+            // overwritten.
             lock (Sync)
             {
                 if (_languageSaved)
                     return false;
+                SaveLanguage(normalized);
             }
-
-            SaveLanguage(normalized);
             return true;
         }
 

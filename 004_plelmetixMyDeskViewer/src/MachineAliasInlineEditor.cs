@@ -226,7 +226,7 @@ namespace pl.elmetix.MyDeskViewer
                 // only a failed call with another code shows the raw code.
                 if (!availability.Ok || !availability.Available)
                 {
-                    ShowStatus(availability.Code == "alias_taken" || !availability.Available
+                    ShowStatus(availability.Code == "alias_taken" || availability.Ok
                         ? Localization.Get("CustomIdTaken")
                         : Localization.Format("ErrorPrefix", availability.Code), true);
                     await global::elmetix.elog.log(LogPrefix, nameof(SaveAsync),

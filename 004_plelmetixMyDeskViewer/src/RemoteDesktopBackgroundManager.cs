@@ -460,7 +460,7 @@ namespace pl.elmetix.MyDeskViewer
         /// <summary>
         /// IDesktopWallpaper vtable, compatible with Windows 10 and Windows 11.
         /// </summary>
-        [GeneratedComInterface]
+        [ComImport]
         [Guid("B92B56A9-8B55-4E14-9A89-0199BBB6F93B")]
         [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
         public partial interface IDesktopWallpaper

@@ -204,7 +204,7 @@ namespace pl.elmetix.MyDeskViewer
                     Arguments = "\"" + folder + "\"",
                     UseShellExecute = true
                 };
-                var process = Process.Start(startInfo);
+                using var process = Process.Start(startInfo);
 
                 if (logsLocal)
                     await global::elmetix.elog.log(
@@ -246,12 +246,13 @@ namespace pl.elmetix.MyDeskViewer
                 return;
 
             // The stream is closed before the existence check so the file is complete on disk.
-            // Errors from Dispose are swallowed.
-            try { entry.Stream?.Dispose(); } catch { }
+            // A file whose final flush fails is not recorded as completed.
+            bool closed = true;
+            try { entry.Stream?.Dispose(); } catch { closed = false; }
             entry.Stream = null;
 
             // Only existing regular files are recorded as completed, never directories.
-            if (!entry.IsDirectory && File.Exists(entry.LocalPath))
+            if (closed && !entry.IsDirectory && File.Exists(entry.LocalPath))
                 transfer.CompletedPaths.Add(entry.LocalPath);
 
             if (logsLocal)

@@ -35,6 +35,17 @@ public partial class RemoteWindow
         // Held keys are released before the sockets close, so the release can still reach the
         // remote side.
         try { await ReleaseAllPressedKeysAsync(); } catch { }
+        // Remote input is unblocked while the sockets are still open, for the same reason.
+        try
+        {
+            if (_remoteInputBlocked && _currentSid > 0)
+            {
+                // The flag is cleared only after the unblock send succeeds.
+                await SendRemoteInputBlockAsync(false, from);
+                _remoteInputBlocked = false;
+            }
+        }
+        catch { }
         // A new loop version stops any running P2P probe loop, and clearing the in-flight flag and
         // tick lets the next session start probing at once.
         Interlocked.Increment(ref _p2pProbeLoopVersion);
@@ -56,17 +67,6 @@ public partial class RemoteWindow
         try { _sslStream?.Dispose(); } catch { }
         try { _ns?.Close(); } catch { }
         try { _tcp?.Close(); } catch { }
-
-        try
-        {
-            if (_remoteInputBlocked && _currentSid > 0)
-            {
-                // The flag is cleared only after the unblock send succeeds.
-                await SendRemoteInputBlockAsync(false, from);
-                _remoteInputBlocked = false;
-            }
-        }
-        catch { }
 
         _p2pUdp = null;
         _p2pCts = null;

@@ -753,7 +753,7 @@ public partial class RemoteWindow : Window
 		{
 			return "file";
 		}
-		string[] array = relativePath.Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar, StringSplitOptions.RemoveEmptyEntries);
+		string[] array = relativePath.Split(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries);
 		List<string> list = new List<string>();
 		string[] array2 = array;
 		foreach (string text in array2)

@@ -24,10 +24,10 @@ namespace pl.elmetix.MyDeskViewer
 
         /// <summary>
         /// Keeps the key name and separator (group 1) and replaces only the value, quoted or up to
-        /// whitespace, comma or semicolon.
+        /// whitespace, comma or semicolon; a Bearer or Basic scheme is replaced with its credential.
         /// </summary>
         private static readonly Regex KeyValueSecret = new(
-            @"(?i)(\b(?:password|passwd|passphrase|token|access_token|refresh_token|secret|authorization|cookie|cryptokey|p2p_key|guestpass|api_key|apikey|pin)\b\s*[:=]\s*)(?:""[^""]*""|'[^']*'|[^\s,;]+)",
+            @"(?i)(\b(?:password|passwd|passphrase|token|access_token|refresh_token|secret|authorization|cookie|cryptokey|p2p_key|guestpass|api_key|apikey|pin)\b\s*[:=]\s*)(?:""[^""]*""|'[^']*'|(?:(?:Bearer|Basic)\s+)?[^\s,;]+)",
             RegexOptions.Compiled | RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(100));
 
         /// <summary>

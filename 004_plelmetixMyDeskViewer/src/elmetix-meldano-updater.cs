@@ -394,6 +394,13 @@ public partial class updaterModule : Window, System.ComponentModel.INotifyProper
 
     private void TouchUiRow(string fileName, string status, double progress, Brush brush)
     {
+        // Looked up on the UI thread, after the rebuild that BuildUiRows queued before it.
+        if (!Dispatcher.CheckAccess())
+        {
+            Dispatcher.BeginInvoke(new Action(() => TouchUiRow(fileName, status, progress, brush)));
+            return;
+        }
+
         // Rows are matched by file name, ignoring case. The first match wins, and progress for a
         // name with no row is dropped.
         var row = Files.FirstOrDefault(x =>

@@ -1,3 +1,4 @@
+using System.Reflection;
 using pl.elmetix.MyDeskViewer;
 using Xunit;
 
@@ -64,5 +65,27 @@ public class AppLogicTests
         var down = controller.Evaluate(stalled, 5, 16000);
         Assert.Equal((true, 4, true), (down.ChangeProfile, down.ProfileId, down.Severe));
         Assert.Contains("no completed frame under traffic", down.Reason);
+
+        // The probe after a downgrade retries the level just left: P5 after P5->P4 (severe),
+        // P4 after P4->P3 (bad windows).
+        var good = new AdaptiveStreamSample(5000, 1024 * 1024, 10, 0, 0, 0, 0, 0, 0, 0, 0, -1);
+        AdaptiveStreamDecision probe = null;
+        for (long t = 21000; t <= 36000; t += 5000) probe = controller.Evaluate(good, 4, t);
+        Assert.Equal((true, 5), (probe.ChangeProfile, probe.ProfileId));
+        var bad = new AdaptiveStreamSample(5000, 1024 * 1024, 10, 0, 2, 0, 900, 0, 0, 0, 0, -1);
+        controller.Reset(1000);
+        controller.Evaluate(bad, 4, 11000);
+        Assert.Equal(3, controller.Evaluate(bad, 4, 16000).ProfileId);
+        for (long t = 21000; t <= 36000; t += 5000) probe = controller.Evaluate(good, 3, t);
+        Assert.Equal((true, 4), (probe.ChangeProfile, probe.ProfileId));
+    }
+
+    [Fact]
+    public void DiagnosticsMaskTheCredentialAfterAnAuthorizationScheme()
+    {
+        var redact = typeof(StabilityDiagnostics).GetMethod("Redact", BindingFlags.NonPublic | BindingFlags.Static)!;
+        string line = (string)redact.Invoke(null, ["GET /api Authorization: Bearer abc123"]);
+        Assert.DoesNotContain("abc123", line);
+        Assert.StartsWith("GET /api Authorization: ", line);
     }
 }
