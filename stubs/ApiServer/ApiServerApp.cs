@@ -1,4 +1,4 @@
-// Stand-in for the product's HTTP API (every route that 001_plelmetixeViewCore/src/api.cs calls),
+// Stand-in for the product's HTTP API (every route that pl.elmetix.eViewCore/src/api.cs calls),
 // not the real server. It binds to 127.0.0.1 only and keeps all state in memory (ApiState).
 //
 // Options:

@@ -1,5 +1,5 @@
 // Stand-in for the relay server (not part of the product) that the plain-text transports of
-// 001_plelmetixeViewCore/src/Network talk to: ClientTransmission (viewer) and TransmissionClient
+// pl.elmetix.eViewCore/src/Network talk to: ClientTransmission (viewer) and TransmissionClient
 // (sender). It speaks only the lines those classes write and read:
 //   server -> client: HELLO <id>, INFO UDP_PORT <p>, SESSION <sid> <viewerId> <senderId> ACCEPTED,
 //                     ACCEPT <sid> (to the sender, once the viewer accepted), BIN <sid> <b64>, PONG
