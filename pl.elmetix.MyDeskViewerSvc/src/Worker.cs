@@ -186,7 +186,7 @@ public sealed class Worker : BackgroundService
             await tools.killProcessNameAsync("MyDeskViewer", nameof(StartServiceLogicAsync));
             Program.DebugFileLog("StartServiceLogicAsync", "AFTER killProcessNameAsync MyDeskViewer");
 
-            tools.startedAtx = DateTime.Now;
+            tools.startedAt = DateTime.Now;
             tools.version2 = typeof(Program).Assembly.GetName().Version?.ToString() ?? "0";
 
             await elog.log(elogPrefix, from, "Started as service");
