@@ -38,7 +38,7 @@ public static class elog
                 ["member"] = inputFromMethod,
                 ["machine"] = Environment.MachineName,
                 ["pid"] = Environment.ProcessId,
-                ["version"] = tools.version2
+                ["version"] = tools.version
             };
             if (!omitload) record["workingSetMb"] = Environment.WorkingSet / (1024 * 1024);
             string json = JsonSerializer.Serialize(record);

@@ -15,7 +15,7 @@ public static class tools
     private static readonly string elogPrefix = "tools.cs";
 
     public static DateTime startedAt = DateTime.Now;
-    public static string version2 = "0";
+    public static string version = "0";
     public static string addrLogLocal = settingsFile.Get("LogHostLocal", "api.elmetix.example");
     public static string addrExternal = settingsFile.Get("LogHostExternal", "api.elmetix.example");
 

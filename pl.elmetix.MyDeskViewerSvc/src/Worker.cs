@@ -187,11 +187,11 @@ public sealed class Worker : BackgroundService
             Program.DebugFileLog("StartServiceLogicAsync", "AFTER killProcessNameAsync MyDeskViewer");
 
             tools.startedAt = DateTime.Now;
-            tools.version2 = typeof(Program).Assembly.GetName().Version?.ToString() ?? "0";
+            tools.version = typeof(Program).Assembly.GetName().Version?.ToString() ?? "0";
 
             await elog.log(elogPrefix, from, "Started as service");
             await elog.log(elogPrefix, from, "UdpSenderQueued.connIP=" + UdpSenderQueued.connIP);
-            await elog.log(elogPrefix, from, "tools.version2=" + tools.version2);
+            await elog.log(elogPrefix, from, "tools.version=" + tools.version);
 
             Program.DebugFileLog("StartServiceLogicAsync", "BEFORE CreateLinkedTokenSource");
             // The linked source lets StopServiceLogicAsync cancel both loops without needing the
