@@ -361,7 +361,7 @@ public sealed class Worker : BackgroundService
                     {
                         try
                         {
-                            using var p = Process.GetProcessById(item.Item1);
+                            using var p = Process.GetProcessById(item.Pid);
                             p.Kill(entireProcessTree: true);
                             killedAll++;
                         }
