@@ -33,7 +33,7 @@ namespace pl.elmetix.MyDeskViewer
                 Text = Localization.Get("CustomIdLabel"),
                 FontSize = 11,
                 FontWeight = FontWeights.SemiBold,
-                Foreground = (Brush)ThemeManager.GetBrush("ThemeMutedTextBrush"),
+                Foreground = ThemeManager.GetBrush("ThemeMutedTextBrush"),
                 Margin = new Thickness(1, 0, 0, 4)
             };
             Children.Add(_title);
@@ -50,8 +50,8 @@ namespace pl.elmetix.MyDeskViewer
                 FontSize = 13,
                 Padding = new Thickness(9, 5, 9, 5),
                 VerticalContentAlignment = VerticalAlignment.Center,
-                Background = (Brush)ThemeManager.GetBrush("ThemeInputAltBrush"),
-                Foreground = (Brush)ThemeManager.GetBrush("ThemeTextBrush"),
+                Background = ThemeManager.GetBrush("ThemeInputAltBrush"),
+                Foreground = ThemeManager.GetBrush("ThemeTextBrush"),
                 BorderBrush = new SolidColorBrush(Color.FromRgb(114, 157, 203)),
                 BorderThickness = new Thickness(1),
                 ToolTip = Localization.Get("CustomIdInvalid")
@@ -64,9 +64,9 @@ namespace pl.elmetix.MyDeskViewer
                 MinWidth = 71,
                 Margin = new Thickness(8, 0, 0, 0),
                 Padding = new Thickness(12, 0, 12, 0),
-                Background = (Brush)ThemeManager.GetBrush("ThemeSurfaceBrush"),
-                Foreground = (Brush)ThemeManager.GetBrush("ThemeTextBrush"),
-                BorderBrush = (Brush)ThemeManager.GetBrush("ThemeControlBorderBrush"),
+                Background = ThemeManager.GetBrush("ThemeSurfaceBrush"),
+                Foreground = ThemeManager.GetBrush("ThemeTextBrush"),
+                BorderBrush = ThemeManager.GetBrush("ThemeControlBorderBrush"),
                 BorderThickness = new Thickness(1)
             };
 
@@ -82,7 +82,7 @@ namespace pl.elmetix.MyDeskViewer
                 TextWrapping = TextWrapping.Wrap,
                 Margin = new Thickness(1, 4, 0, 0),
                 Visibility = Visibility.Collapsed,
-                Foreground = (Brush)ThemeManager.GetBrush("ThemeMutedTextBrush")
+                Foreground = ThemeManager.GetBrush("ThemeMutedTextBrush")
             };
             Children.Add(_status);
 
@@ -289,9 +289,9 @@ namespace pl.elmetix.MyDeskViewer
 
         void ShowStatus(string message, bool error)
         {
-            _status.Foreground = (Brush)(error
+            _status.Foreground = error
                 ? ThemeManager.GetBrush("ThemeErrorTextBrush")
-                : ThemeManager.GetBrush("ThemeAccessSuccessTextBrush"));
+                : ThemeManager.GetBrush("ThemeAccessSuccessTextBrush");
             _status.Text = message;
             _status.Visibility = Visibility.Visible;
         }
