@@ -38,8 +38,7 @@ public partial class AboutPage : UserControl
         RuntimeText = "WPF / Windows Desktop";
         TargetText = MainWindow.RunningPlatform;
         OsText = RuntimeInformation.OSDescription;
-        var architecture = RuntimeInformation.ProcessArchitecture;
-        ArchitectureText = architecture.ToString();
+        ArchitectureText = RuntimeInformation.ProcessArchitecture.ToString();
         ActiveRuntimeText = RuntimeInformation.FrameworkDescription;
         CopyrightText = $"Copyright © 2024–{DateTime.Now.Year} MyDeskViewer · {Localization.Get("AllRightsReserved")}";
 
