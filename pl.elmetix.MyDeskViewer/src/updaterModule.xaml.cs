@@ -79,8 +79,7 @@ public partial class updaterModule : Window, System.ComponentModel.INotifyProper
         bool runUiUpdateOnRender = false, TimeSpan? recentMarkerAgeOverride = null)
     {
         InitializeComponent();
-        string version_ = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "0";
-        this.Title = "MyDeskViewer/Update " + version_;
+        this.Title = "MyDeskViewer/Update " + (System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "0");
         this.DataContext = this;
         InputClipboardMenus.Enable(this);
 
