@@ -36,7 +36,7 @@ internal sealed class AccentColorSettingsPanel : UserControl
     /// Last color read from or saved to ThemeManager; ThemeChanged compares against it to tell an
     /// untouched box from one holding user edits.
     /// </summary>
-    private string _loadedColor = "#1FA64A";
+    private string _loadedColor = ThemeManager.DefaultAccentColor;
 
     public AccentColorSettingsPanel()
     {
@@ -93,7 +93,7 @@ internal sealed class AccentColorSettingsPanel : UserControl
         _apply.Click += (_, _) => ApplyColor();
         // Reset only restores the default into the box; the user still has to press Apply to save
         // it.
-        _reset.Click += (_, _) => { _hex.Text = "#1FA64A"; };
+        _reset.Click += (_, _) => { _hex.Text = ThemeManager.DefaultAccentColor; };
         // Unsubscribing before subscribing keeps handlers from doubling when the panel is loaded
         // again after an unload.
         Loaded += (_, _) =>
