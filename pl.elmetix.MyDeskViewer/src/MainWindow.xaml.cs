@@ -43,7 +43,7 @@ public partial class MainWindow : Window
     private readonly CheckBox _allowWithoutPrompt = new() { Margin = new Thickness(0, 16, 0, 0) };
     private readonly TextBlock _allowStatus = new() { FontSize = 11, TextWrapping = TextWrapping.Wrap };
     private readonly TextBlock _mouseSpeedTitle = new() { FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 16, 0, 4) };
-    private readonly Slider _mouseSpeed = new() { Minimum = EViewMouseSpeed.MinPercent, Maximum = EViewMouseSpeed.MaxPercent, Value = 100, TickFrequency = 5, IsSnapToTickEnabled = true, IsEnabled = false };
+    private readonly Slider _mouseSpeed = new() { Minimum = EViewMouseSpeed.MinPercent, Maximum = EViewMouseSpeed.MaxPercent, Value = EViewMouseSpeed.DefaultPercent, TickFrequency = 5, IsSnapToTickEnabled = true, IsEnabled = false };
     private readonly TextBlock _mouseSpeedStatus = new() { FontSize = 11 };
     private readonly TextBlock _languageTitle = new() { FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 16, 0, 4) };
     private readonly ComboBox _language = new() { Width = 240, HorizontalAlignment = HorizontalAlignment.Left };

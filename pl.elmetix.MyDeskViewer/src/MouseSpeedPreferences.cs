@@ -18,7 +18,7 @@ namespace pl.elmetix.MyDeskViewer
         /// Serializes server calls so a refresh and a save never overlap.
         /// </summary>
         static readonly SemaphoreSlim ApiLock = new(1, 1);
-        static int _percent = 100;
+        static int _percent = EViewMouseSpeed.DefaultPercent;
         static long _revision;
 
         /// <summary>
