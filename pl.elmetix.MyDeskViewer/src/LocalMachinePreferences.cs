@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
+using pl.elmetix.eViewCore;
 
 namespace pl.elmetix.MyDeskViewer
 {
@@ -14,7 +15,7 @@ namespace pl.elmetix.MyDeskViewer
         /// </summary>
         static readonly byte[] AdditionalEntropy = SHA256.HashData(Encoding.UTF8.GetBytes("elmetix.pl|MyDeskViewer|machine-auth-v1"));
         static string _machineSecret;
-        static string _language = "system";
+        static string _language = LanguageFiles.SystemDefault;
         static bool _languageSaved;
         static bool _machinePasswordSet;
 
@@ -232,7 +233,7 @@ namespace pl.elmetix.MyDeskViewer
             // With a missing or unreadable setting, saved stays false, so a language from the
             // server can still be adopted later.
             saved = false;
-            return "system";
+            return LanguageFiles.SystemDefault;
         }
 
         private static string ToBase64Url(byte[] data)
