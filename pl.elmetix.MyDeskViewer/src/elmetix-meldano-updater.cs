@@ -380,14 +380,14 @@ public partial class updaterModule : Window, System.ComponentModel.INotifyProper
             {
                 FilePath = file.FilePath,
                 FileName = file.FileName,
-                Version = BuildVersionText(file.LocalVersion, file.LocalMd5, file.RemoteVersion, file.RemoteMd5),
+                Version = BuildVersionText(file.LocalVersion, file.LocalSha256, file.RemoteVersion, file.RemoteSha256),
                 Progress = 0,
                 StatusText = "Waiting",
                 BarBrush = Brushes.ForestGreen,
                 LocalVersion = file.LocalVersion,
                 RemoteVersion = file.RemoteVersion,
-                LocalMd5 = file.LocalMd5,
-                RemoteMd5 = file.RemoteMd5,
+                LocalMd5 = file.LocalSha256,
+                RemoteMd5 = file.RemoteSha256,
             });
         }
     }

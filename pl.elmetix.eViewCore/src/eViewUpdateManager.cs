@@ -292,10 +292,9 @@ public static class eViewUpdateManager
                 }
             }
 
-            // The manifest's Sha256 is carried in the Md5 property. A file is kept only if its
-            // UpdateType equals the chosen channel and its signature verifies over channel, type,
-            // kind, name, version, size and hash, so changing any of these fields on the server
-            // without re-signing drops the file.
+            // A file is kept only if its UpdateType equals the chosen channel and its signature
+            // verifies over channel, type, kind, name, version, size and hash, so changing any of
+            // these fields on the server without re-signing drops the file.
             remoteFiles = manifest.Files
                 .Select(x => new eViewRemoteUpdateFile
                 {
@@ -303,7 +302,7 @@ public static class eViewUpdateManager
                     Kind = x.AppKind,
                     FileName = x.FileName,
                     Version = x.Version,
-                    Md5 = x.Sha256,
+                    Sha256 = x.Sha256,
                     SizeBytes = x.SizeBytes,
                     Signature = x.Signature,
                     UpdateType = x.UpdateType
@@ -316,7 +315,7 @@ public static class eViewUpdateManager
                     x.FileName,
                     x.Version,
                     x.SizeBytes,
-                    x.Md5))
+                    x.Sha256))
                 .ToList();
 
             allowedRemoteFiles = remoteFiles
@@ -371,13 +370,13 @@ public static class eViewUpdateManager
 
             string localPath = Path.Combine(appDir, remote.FileName);
             string localVersion = File.Exists(localPath) ? GetLocalFileVersion(localPath) : "missing";
-            string localMd5 = File.Exists(localPath) ? GetFileMd5(localPath) : "missing";
-            bool needsUpdate = IsUpdateNeeded(localPath, localVersion, localMd5, remote);
+            string localSha256 = File.Exists(localPath) ? GetFileSha256(localPath) : "missing";
+            bool needsUpdate = IsUpdateNeeded(localPath, localVersion, localSha256, remote);
 
             await LogAsync(
                 callbacks,
                 source,
-                $"Check: [{remote.Kind}] {remote.FileName}, localVer={localVersion}, remoteVer={remote.Version}, localMd5={ShortMd5(localMd5)}, remoteMd5={ShortMd5(remote.Md5)}, update={needsUpdate}");
+                $"Check: [{remote.Kind}] {remote.FileName}, localVer={localVersion}, remoteVer={remote.Version}, localMd5={ShortHash(localSha256)}, remoteMd5={ShortHash(remote.Sha256)}, update={needsUpdate}");
 
             if (needsUpdate)
             {
@@ -493,7 +492,7 @@ public static class eViewUpdateManager
         {
             string localPath = Path.Combine(appDir, remote.FileName);
             string localVersion = File.Exists(localPath) ? GetLocalFileVersion(localPath) : "missing";
-            string localMd5 = File.Exists(localPath) ? GetFileMd5(localPath) : "missing";
+            string localSha256 = File.Exists(localPath) ? GetFileSha256(localPath) : "missing";
 
             result.Add(new eViewUpdateFileState
             {
@@ -501,8 +500,8 @@ public static class eViewUpdateManager
                 FilePath = localPath,
                 LocalVersion = localVersion,
                 RemoteVersion = remote.Version,
-                LocalMd5 = localMd5,
-                RemoteMd5 = remote.Md5
+                LocalSha256 = localSha256,
+                RemoteSha256 = remote.Sha256
             });
         }
 
@@ -538,7 +537,7 @@ public static class eViewUpdateManager
                 File.Delete(tmpPath);
             }
 
-            var bytes = await apiClient.DownloadUpdateFileAsync(remote.Id, remote.Md5, cancellationToken);
+            var bytes = await apiClient.DownloadUpdateFileAsync(remote.Id, remote.Sha256, cancellationToken);
             await File.WriteAllBytesAsync(tmpPath, bytes, cancellationToken);
 
             if (!File.Exists(tmpPath))
@@ -548,16 +547,16 @@ public static class eViewUpdateManager
 
             // The hash check is skipped only when the manifest hash is empty; a mismatch throws
             // and aborts the whole batch before any script exists.
-            if (!string.IsNullOrWhiteSpace(remote.Md5))
+            if (!string.IsNullOrWhiteSpace(remote.Sha256))
             {
-                string actualMd5 = GetFileMd5(tmpPath);
-                if (!UpdateIntegrity.FixedTimeEqualsHex(actualMd5, remote.Md5))
+                string actualSha256 = GetFileSha256(tmpPath);
+                if (!UpdateIntegrity.FixedTimeEqualsHex(actualSha256, remote.Sha256))
                 {
-                    throw new InvalidDataException($"Staged SHA-256 mismatch for {fileName}. manifest={remote.Md5}, TMP={actualMd5}");
+                    throw new InvalidDataException($"Staged SHA-256 mismatch for {fileName}. manifest={remote.Sha256}, TMP={actualSha256}");
                 }
             }
 
-            await LogAsync(callbacks, source, $"Staged: [{remote.Kind}] {fileName}, sha256={ShortMd5(remote.Md5)}");
+            await LogAsync(callbacks, source, $"Staged: [{remote.Kind}] {fileName}, sha256={ShortHash(remote.Sha256)}");
         }
     }
 
@@ -677,7 +676,7 @@ public static class eViewUpdateManager
     /// higher one always updates. Only equal or unparsable versions fall through to the hash
     /// comparison, and only an empty manifest hash falls back to version text.
     /// </summary>
-    private static bool IsUpdateNeeded(string localPath, string localVersion, string localMd5, eViewRemoteUpdateFile remote)
+    private static bool IsUpdateNeeded(string localPath, string localVersion, string localSha256, eViewRemoteUpdateFile remote)
     {
         if (remote == null)
         {
@@ -703,11 +702,11 @@ public static class eViewUpdateManager
             }
         }
 
-        if (!string.IsNullOrWhiteSpace(remote.Md5))
+        if (!string.IsNullOrWhiteSpace(remote.Sha256))
         {
             // The local hash is "" when the file could not be read, which never equals a non-empty
             // manifest hash, so an unreadable file is replaced.
-            return !UpdateIntegrity.FixedTimeEqualsHex(localMd5 ?? "", remote.Md5);
+            return !UpdateIntegrity.FixedTimeEqualsHex(localSha256 ?? "", remote.Sha256);
         }
 
         return IsRemoteNewer(localVersion, remote.Version);
@@ -915,12 +914,12 @@ public static class eViewUpdateManager
             try
             {
                 var info = new FileInfo(filePath);
-                string md5 = info.Exists ? GetFileMd5(filePath) : "";
+                string sha256 = info.Exists ? GetFileSha256(filePath) : "";
 
                 await LogAsync(
                     callbacks,
                     source,
-                    $"Cleanup deleting unrelated file: {fileName}, size={info.Length}, md5={ShortMd5(md5)}");
+                    $"Cleanup deleting unrelated file: {fileName}, size={info.Length}, md5={ShortHash(sha256)}");
 
                 File.Delete(filePath);
 
@@ -1042,7 +1041,7 @@ public static class eViewUpdateManager
                 {
                     FileName = info.Name,
                     SizeBytes = info.Length,
-                    Md5 = GetFileMd5(filePath)
+                    Sha256 = GetFileSha256(filePath)
                 });
             }
             catch
@@ -1174,10 +1173,10 @@ public static class eViewUpdateManager
     }
 
     /// <summary>
-    /// Despite the name this returns a lowercase hex SHA-256 digest, matching the Sha256 value
-    /// stored in Md5 by the manifest mapping. Any read error yields "" rather than throwing.
+    /// Returns a lowercase hex SHA-256 digest, matching the Sha256 value of the manifest mapping.
+    /// Any read error yields "" rather than throwing.
     /// </summary>
-    private static string GetFileMd5(string filePath)
+    private static string GetFileSha256(string filePath)
     {
         try
         {
@@ -1191,10 +1190,10 @@ public static class eViewUpdateManager
     }
 
     /// <summary>
-    /// Same SHA-256 hex form as GetFileMd5, computed over an in-memory buffer; returns "" on
+    /// Same SHA-256 hex form as GetFileSha256, computed over an in-memory buffer; returns "" on
     /// failure.
     /// </summary>
-    private static string GetBytesMd5(byte[] data)
+    private static string GetBytesSha256(byte[] data)
     {
         try
         {
@@ -1209,11 +1208,11 @@ public static class eViewUpdateManager
     /// <summary>
     /// Shortens a hash to its first 8 characters for log lines; null or whitespace gives "".
     /// </summary>
-    private static string ShortMd5(string? md5)
+    private static string ShortHash(string? hash)
     {
-        if (string.IsNullOrWhiteSpace(md5)) return "";
-        md5 = md5.Trim();
-        return md5.Length <= 8 ? md5 : md5.Substring(0, 8);
+        if (string.IsNullOrWhiteSpace(hash)) return "";
+        hash = hash.Trim();
+        return hash.Length <= 8 ? hash : hash.Substring(0, 8);
     }
 
     private static string NormalizeSource(string? source)
@@ -1307,7 +1306,7 @@ public static class eViewUpdateManager
     }
 
     /// <summary>
-    /// Md5 holds the manifest's SHA-256 hex value, not an MD5 digest.
+    /// Sha256 holds the manifest's SHA-256 hex value.
     /// </summary>
     private sealed class eViewRemoteUpdateFile
     {
@@ -1316,7 +1315,7 @@ public static class eViewUpdateManager
         public string Kind { get; init; } = "app";
         public string FileName { get; init; } = "";
         public string Version { get; init; } = "0.0.0.0";
-        public string Md5 { get; init; } = "";
+        public string Sha256 { get; init; } = "";
         public long SizeBytes { get; init; }
         public string Signature { get; init; } = "";
     }
@@ -1332,7 +1331,7 @@ public static class eViewUpdateManager
     {
         public string FileName { get; init; } = "";
         public long SizeBytes { get; init; }
-        public string Md5 { get; init; } = "";
+        public string Sha256 { get; init; } = "";
     }
 
     private sealed class eViewDirectoryWriteProbeResult

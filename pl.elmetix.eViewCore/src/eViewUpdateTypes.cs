@@ -43,7 +43,7 @@ public sealed class eViewUpdateCallbacks
 }
 
 /// <summary>
-/// A manifest file beside its local copy. The Md5 values hold SHA-256 hex, as in the manager.
+/// A manifest file beside its local copy. The Sha256 values are hex, as in the manager.
 /// </summary>
 public sealed class eViewUpdateFileState
 {
@@ -51,8 +51,8 @@ public sealed class eViewUpdateFileState
     public string FilePath { get; init; } = "";
     public string LocalVersion { get; init; } = "";
     public string RemoteVersion { get; init; } = "";
-    public string LocalMd5 { get; init; } = "";
-    public string RemoteMd5 { get; init; } = "";
+    public string LocalSha256 { get; init; } = "";
+    public string RemoteSha256 { get; init; } = "";
 }
 
 public sealed class eViewUpdateFileProgress
