@@ -155,7 +155,7 @@ namespace pl.elmetix.eViewCore.Network
             // The ushort key is widened to a 4-byte field, so 0x41 gives 00 00 00 41.
             byte[] payload = new byte[1 + 4 + 1];
             payload[0] = 0x29;
-            BinaryPrimitives.WriteInt32BigEndian(payload.AsSpan(1), (int)virtualKey);
+            BinaryPrimitives.WriteInt32BigEndian(payload.AsSpan(1), virtualKey);
             payload[5] = (byte)(down ? 1 : 0);
             await SendBinaryAsync(payload);
         }
