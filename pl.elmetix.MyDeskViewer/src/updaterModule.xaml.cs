@@ -385,8 +385,8 @@ public partial class updaterModule : Window, System.ComponentModel.INotifyProper
                 BarBrush = Brushes.ForestGreen,
                 LocalVersion = file.LocalVersion,
                 RemoteVersion = file.RemoteVersion,
-                LocalMd5 = file.LocalSha256,
-                RemoteMd5 = file.RemoteSha256,
+                LocalSha256 = file.LocalSha256,
+                RemoteSha256 = file.RemoteSha256,
             });
         }
     }
@@ -415,7 +415,7 @@ public partial class updaterModule : Window, System.ComponentModel.INotifyProper
     /// Example: "1.2" and "1.3" give "1.2 → 1.3". A blank local with "1.3" gives "missing → 1.3".
     /// "1.3" and "1.3" give just "1.3".
     /// </summary>
-    private static string BuildVersionText(string localVersion, string localMd5, string remoteVersion, string remoteMd5)
+    private static string BuildVersionText(string localVersion, string localSha256, string remoteVersion, string remoteSha256)
     {
         string local = string.IsNullOrWhiteSpace(localVersion) ? "missing" : localVersion.Trim();
         string remote = string.IsNullOrWhiteSpace(remoteVersion) ? "unknown" : remoteVersion.Trim();
@@ -592,8 +592,8 @@ public sealed class UpdateFileRow : System.ComponentModel.INotifyPropertyChanged
 
     public string LocalVersion { get; set; } = "";
     public string RemoteVersion { get; set; } = "";
-    public string LocalMd5 { get; set; } = "";
-    public string RemoteMd5 { get; set; } = "";
+    public string LocalSha256 { get; set; } = "";
+    public string RemoteSha256 { get; set; } = "";
 
     public string FileName
     {
