@@ -2,7 +2,7 @@
 // members that RemoteWindow keeps in its binary (packet types 90-95) form: the older "E_" file
 // transfer over _conn.http with JSON frames tagged 250 (moved unchanged from RemoteWindow.cs) and
 // the instance OpenFolderInExplorerAsync (moved unchanged from RemoteWindow.xaml.cs; the static one
-// in RemoteWindow.2.xaml.cs is kept). Compiled together with the kept versions they collide
+// in RemoteWindow.Handlers.cs is kept). Compiled together with the kept versions they collide
 // (CS0111), and they need a transport (_conn.http, N_Utils, E_Send) that this product does not have.
 using System;
 using System.Collections.Generic;

@@ -7,6 +7,10 @@ using System.Windows;
 
 namespace pl.elmetix.MyDeskViewer
 {
+    /// <summary>
+    /// Handlers of RemoteWindow for a Ctrl+V on the host, the relay's P2P_PEER line and the file
+    /// end packet (type 92), and the Explorer open of a folder.
+    /// </summary>
     public partial class RemoteWindow : Window
     {
         private static async Task HandleHostCtrlVAsync(string from)
