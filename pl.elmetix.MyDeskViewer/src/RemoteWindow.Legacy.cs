@@ -1,9 +1,10 @@
 // Left out of the build (Compile Remove in MyDeskViewer.csproj). These are the other versions of
 // members that RemoteWindow keeps in its binary (packet types 90-95) form: the older "E_" file
-// transfer over _conn.http with JSON frames tagged 250 (moved unchanged from RemoteWindow.cs) and
-// the instance OpenFolderInExplorerAsync (moved unchanged from RemoteWindow.xaml.cs; the static one
-// in RemoteWindow.Handlers.cs is kept). Compiled together with the kept versions they collide
-// (CS0111), and they need a transport (_conn.http, N_Utils, E_Send) that this product does not have.
+// transfer over _conn.http with JSON frames tagged 250 (moved unchanged from
+// RemoteWindow.ClipboardFiles.cs) and the instance OpenFolderInExplorerAsync (moved unchanged from
+// RemoteWindow.xaml.cs; the static one in RemoteWindow.Handlers.cs is kept). Compiled together with
+// the kept versions they collide (CS0111), and they need a transport (_conn.http, N_Utils, E_Send)
+// that this product does not have.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

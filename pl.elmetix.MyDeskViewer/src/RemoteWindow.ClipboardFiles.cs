@@ -21,6 +21,11 @@ using Point = System.Windows.Point;
 
 namespace pl.elmetix.MyDeskViewer
 {
+    /// <summary>
+    /// The file clipboard of RemoteWindow: sending the local clipboard files, receiving the file
+    /// begin and chunk packets, the clipboard origin, arming a paste of a remote copy, and the
+    /// download target taken from the foreground paste window.
+    /// </summary>
     public partial class RemoteWindow : Window
     {
         private async Task<bool> TrySendLocalClipboardFilesToRemoteAsync(string from, bool force = false)
