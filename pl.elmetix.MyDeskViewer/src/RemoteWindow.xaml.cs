@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Buffers.Binary;
-using System.Collections.Concurrent;
 using System.IO;
 using System.IO.Pipes;
 using System.Drawing;
@@ -101,13 +100,13 @@ public partial class RemoteWindow : Window
 			{
 				return "";
 			}
-			dynamic obj = Activator.CreateInstance(typeFromProgID);
-			object obj2 = obj.Windows();
-			if (obj2 == null)
+			dynamic shell = Activator.CreateInstance(typeFromProgID);
+			object shellWindows = shell.Windows();
+			if (shellWindows == null)
 			{
 				return "";
 			}
-			foreach (dynamic item in (IEnumerable)obj2)
+			foreach (dynamic item in (IEnumerable)shellWindows)
 			{
 				try
 				{
@@ -202,13 +201,13 @@ public partial class RemoteWindow : Window
 	{
 		// The flag, deadline and target are read and then cleared before anything else, so a
 		// second call finds nothing armed and replays no second paste.
-		bool flag = Interlocked.CompareExchange(ref _pendingLocalPasteReplay, 0, 0) != 0;
-		long num = Interlocked.Read(in _pendingLocalPasteUntilTick);
+		bool armed = Interlocked.CompareExchange(ref _pendingLocalPasteReplay, 0, 0) != 0;
+		long deadline = Interlocked.Read(in _pendingLocalPasteUntilTick);
 		IntPtr target = _pendingLocalPasteTargetHwnd;
 		ClearLocalPasteReplay();
 		// Replay happens only if it was armed and the deadline (set 600000 ms ahead, 10 minutes)
 		// has not passed.
-		if (!flag || num <= 0 || Environment.TickCount64 > num)
+		if (!armed || deadline <= 0 || Environment.TickCount64 > deadline)
 		{
 			return;
 		}
@@ -261,8 +260,7 @@ public partial class RemoteWindow : Window
 				SetFileTransferCancelAvailable(available: true);
 				UpdateFileTransferProgress("Requesting remote clipboard", _remoteClipboardCopyPreview, 0L, 1L);
 				ShowFileTransferBalloon("MyDeskViewer clipboard", "Receiving remote clipboard for Paste: " + _remoteClipboardCopyPreview, 4000);
-				byte[] data = new byte[1] { 95 };
-				await SendUdpWithSidAsync(data);
+				await SendUdpWithSidAsync(new byte[1] { 95 });
 				if (logsLocal)
 				{
 					await elog.log(elogPrefix, from, $"Remote clipboard snapshot requested on Paste, kind={_remoteClipboardCopyKind}, preview={_remoteClipboardCopyPreview}", logsLocal, "RequestRemoteClipboardForLocalPasteAsync", omitload: false);
@@ -301,8 +299,7 @@ public partial class RemoteWindow : Window
 			SetFileTransferCancelAvailable(available: true);
 			UpdateFileTransferProgress("Requesting files", "remote clipboard", 0L, 1L);
 			ShowFileTransferBalloon("MyDeskViewer file copy", "Requesting files from the remote computer.", 4000);
-			byte[] data = new byte[1] { 94 };
-			await SendUdpWithSidAsync(data);
+			await SendUdpWithSidAsync(new byte[1] { 94 });
 			if (logsLocal)
 			{
 				await elog.log(elogPrefix, from, "Remote file clipboard requested, requestSeq=" + requestSeq, logsLocal, "RequestRemoteClipboardFilesAsync", omitload: false);
@@ -338,8 +335,7 @@ public partial class RemoteWindow : Window
 				}
 				// On timeout the remote side is sent a restore packet with the error text, and the
 				// begin-tick is reset to 0 afterwards.
-				byte[] array = BuildRemotePasteRestorePacket(normalKeyboardMode: true, UIntPtr.Zero, error);
-				_ = await SendUdpWithSidAsync(array);
+				_ = await SendUdpWithSidAsync(BuildRemotePasteRestorePacket(normalKeyboardMode: true, UIntPtr.Zero, error));
 				await elog.log(elogPrefix, from, string.Format("TIMEOUT: no remote file clipboard received, requestSeq={0}, restore sent to hwnd=0x{1:X}", requestSeq, remotePasteTarget.ToInt64()), logsLocal);
 				ClearRemotePasteAfterClipboardApply();
 				Interlocked.Exchange(ref _lastIncomingFileBeginTick, 0L);
@@ -474,8 +470,8 @@ public partial class RemoteWindow : Window
 	{
 		// A payload too short for a 4-byte id is read as id 0. Id 0 means "no transfer", so the
 		// message is ignored.
-		int num = ((idx + 4 <= payload.Length) ? ReadI32BE(payload, ref idx) : 0);
-		if (num == 0)
+		int transferId = ((idx + 4 <= payload.Length) ? ReadI32BE(payload, ref idx) : 0);
+		if (transferId == 0)
 		{
 			if (logsLocal)
 			{
@@ -491,7 +487,7 @@ public partial class RemoteWindow : Window
 			outgoingId = _activeOutgoingFileTransferId;
 			// The local outgoing send is cancelled only when the peer's id matches it. The
 			// incoming side is filtered by id inside CancelIncomingFileTransferAsync.
-			if (outgoingId == num)
+			if (outgoingId == transferId)
 			{
 				cancellationTokenSource = _outgoingFileTransferCts;
 			}
@@ -503,13 +499,13 @@ public partial class RemoteWindow : Window
 		catch
 		{
 		}
-		await CancelIncomingFileTransferAsync(num, "peer-cancel", from);
+		await CancelIncomingFileTransferAsync(transferId, "peer-cancel", from);
 		ClearRemotePasteAfterClipboardApply();
 		ClearLocalPasteReplay();
 		UpdateFileTransferProgress("Transfer cancelled", "remote request", 1L, 1L);
 		ShowClipboardToast("File transfer cancelled");
 		SetFileTransferCancelAvailable(available: false);
-		await elog.log(elogPrefix, from, $"FILE-TRANSFER-CANCEL received transferId={num}, outgoingId={outgoingId}", true, "HandleFileTransferCancelAsync", omitload: false);
+		await elog.log(elogPrefix, from, $"FILE-TRANSFER-CANCEL received transferId={transferId}, outgoingId={outgoingId}", true, "HandleFileTransferCancelAsync", omitload: false);
 	}
 
 	private async Task CancelIncomingFileTransferAsync(int transferId, string reason, string from)
@@ -600,10 +596,10 @@ public partial class RemoteWindow : Window
 		// _incomingFiles.
 		try
 		{
-			string text = _incomingTransferTempRoot;
-			if (!string.IsNullOrWhiteSpace(text) && Directory.Exists(text))
+			string tempRoot = _incomingTransferTempRoot;
+			if (!string.IsNullOrWhiteSpace(tempRoot) && Directory.Exists(tempRoot))
 			{
-				Directory.Delete(text, recursive: true);
+				Directory.Delete(tempRoot, recursive: true);
 			}
 		}
 		catch
@@ -638,7 +634,7 @@ public partial class RemoteWindow : Window
 			_lastFileTransferUiTick = tickCount;
 			// If the total is zero or negative, percent is 0. Otherwise it is clamped to 0..100.
 			// For example 512 of 2048 bytes gives 25.0.
-			double percent = ((totalBytes <= 0) ? 0.0 : Math.Clamp((double)doneBytes * 100.0 / (double)totalBytes, 0.0, 100.0));
+			double percent = ((totalBytes <= 0) ? 0.0 : Math.Clamp(doneBytes * 100.0 / totalBytes, 0.0, 100.0));
 			string text = $"{title}: {Path.GetFileName(fileName)} - {percent:0.0}% ({FormatBytesShort(doneBytes)} / {FormatBytesShort(totalBytes)})";
 			base.Dispatcher.BeginInvoke((Action)delegate
 			{
@@ -676,14 +672,14 @@ public partial class RemoteWindow : Window
 		// The header is 22 bytes: type(1) + transferId(4) + fileId(4) + isDirectory(1) + size(8) +
 		// pathLength(4). It is followed by the UTF-8 path.
 		byte[] array = new byte[22 + bytes.Length];
-		int num = 0;
-		array[num++] = 90;
-		WriteI32BE(array, ref num, transferId);
-		WriteI32BE(array, ref num, fileId);
-		array[num++] = (byte)(isDirectory ? 1u : 0u);
-		WriteI64BE(array, ref num, size);
-		WriteI32BE(array, ref num, bytes.Length);
-		Buffer.BlockCopy(bytes, 0, array, num, bytes.Length);
+		int idx = 0;
+		array[idx++] = 90;
+		WriteI32BE(array, ref idx, transferId);
+		WriteI32BE(array, ref idx, fileId);
+		array[idx++] = (byte)(isDirectory ? 1u : 0u);
+		WriteI64BE(array, ref idx, size);
+		WriteI32BE(array, ref idx, bytes.Length);
+		Buffer.BlockCopy(bytes, 0, array, idx, bytes.Length);
 		return array;
 	}
 
@@ -692,13 +688,13 @@ public partial class RemoteWindow : Window
 		// The header is 21 bytes: type(1) + transferId(4) + fileId(4) + offset(8) + len(4). Only
 		// the first len bytes of data are copied, so a reused buffer may be larger.
 		byte[] array = new byte[21 + len];
-		int num = 0;
-		array[num++] = 91;
-		WriteI32BE(array, ref num, transferId);
-		WriteI32BE(array, ref num, fileId);
-		WriteI64BE(array, ref num, offset);
-		WriteI32BE(array, ref num, len);
-		Buffer.BlockCopy(data, 0, array, num, len);
+		int idx = 0;
+		array[idx++] = 91;
+		WriteI32BE(array, ref idx, transferId);
+		WriteI32BE(array, ref idx, fileId);
+		WriteI64BE(array, ref idx, offset);
+		WriteI32BE(array, ref idx, len);
+		Buffer.BlockCopy(data, 0, array, idx, len);
 		return array;
 	}
 
@@ -706,10 +702,10 @@ public partial class RemoteWindow : Window
 	{
 		// 9 bytes: type 92, then transferId and fileId as big-endian Int32.
 		byte[] array = new byte[9];
-		int num = 0;
-		array[num++] = 92;
-		WriteI32BE(array, ref num, transferId);
-		WriteI32BE(array, ref num, fileId);
+		int idx = 0;
+		array[idx++] = 92;
+		WriteI32BE(array, ref idx, transferId);
+		WriteI32BE(array, ref idx, fileId);
 		return array;
 	}
 
@@ -717,11 +713,11 @@ public partial class RemoteWindow : Window
 	{
 		// 17 bytes: type 93, transferId(4), totalFiles(4), totalBytes(8), all big-endian.
 		byte[] array = new byte[17];
-		int num = 0;
-		array[num++] = 93;
-		WriteI32BE(array, ref num, transferId);
-		WriteI32BE(array, ref num, totalFiles);
-		WriteI64BE(array, ref num, totalBytes);
+		int idx = 0;
+		array[idx++] = 93;
+		WriteI32BE(array, ref idx, transferId);
+		WriteI32BE(array, ref idx, totalFiles);
+		WriteI64BE(array, ref idx, totalBytes);
 		return array;
 	}
 
@@ -753,23 +749,22 @@ public partial class RemoteWindow : Window
 		{
 			return "file";
 		}
-		string[] array = relativePath.Split(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries);
+		string[] segments = relativePath.Split(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries);
 		List<string> list = new List<string>();
-		string[] array2 = array;
-		foreach (string text in array2)
+		foreach (string text in segments)
 		{
-			string text2 = text.Trim();
+			string segment = text.Trim();
 			// Empty, "." and ".." segments are dropped, so a received relative path cannot climb
 			// above the folder it is combined with. For example "../a/./b" becomes "a\b" on
 			// Windows.
-			if (!string.IsNullOrWhiteSpace(text2) && !(text2 == ".") && !(text2 == ".."))
+			if (!string.IsNullOrWhiteSpace(segment) && !(segment == ".") && !(segment == ".."))
 			{
 				char[] invalidFileNameChars = Path.GetInvalidFileNameChars();
 				foreach (char oldChar in invalidFileNameChars)
 				{
-					text2 = text2.Replace(oldChar, '_');
+					segment = segment.Replace(oldChar, '_');
 				}
-				list.Add(text2);
+				list.Add(segment);
 			}
 		}
 		// If every segment was dropped (such as "..\\.."), the fallback name "file" is used
