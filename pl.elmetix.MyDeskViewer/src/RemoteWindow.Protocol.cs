@@ -203,7 +203,7 @@ namespace pl.elmetix.MyDeskViewer
                         await global::elmetix.elog.log( elogPrefix, from, $"File transfer send started. transferId={transferId}, entries={entries.Count}, bytes={totalBytes}", logsLocal, "SendFilesToRemoteClipboardAsync" );
 
                     UpdateFileTransferProgress( "Sending files", "Preparing...", 0L, Math.Max( 1L, totalBytes ) );
-                    ShowFileTransferBalloon( "MyDeskViewer file copy", $"Sending {entries.Count} item(s) to the remote computer ({FormatBytesShort( totalBytes )}).", SendTimeoutMs );
+                    ShowFileTransferBalloon( "MyDeskViewer file copy", $"Sending {entries.Count} item(s) to the remote computer ({FormatBytesShort( totalBytes )}).", 5000 );
 
                     foreach( var entry in entries )
                     {
@@ -257,7 +257,7 @@ namespace pl.elmetix.MyDeskViewer
                     await SendUdpWithSidAsync( BuildFileTransferEndPacket( transferId, entries.Count, totalBytes ) );
 
                     UpdateFileTransferProgress( "Sending complete", $"{entries.Count} item(s)", totalBytes, Math.Max( 1L, totalBytes ) );
-                    ShowFileTransferBalloon( "MyDeskViewer file copy", $"Sent {entries.Count} item(s) to the remote computer.", CaptureAssemblyStaleMs );
+                    ShowFileTransferBalloon( "MyDeskViewer file copy", $"Sent {entries.Count} item(s) to the remote computer.", 4000 );
 
                     if( logsLocal )
                         await global::elmetix.elog.log( elogPrefix, from, $"File transfer send finished. transferId={transferId}, entries={entries.Count}, bytes={totalBytes}", logsLocal, "SendFilesToRemoteClipboardAsync" );
