@@ -423,7 +423,7 @@ namespace pl.elmetix.MyDeskViewer
             if (Environment.TickCount64 - last > 600000)
                 return false;
 
-            if (_remoteClipboardCopyKind != 2)
+            if (_remoteClipboardCopyKind != (byte)ClipboardSystemKind.Files)
                 return false;
 
             return true;
@@ -438,7 +438,7 @@ namespace pl.elmetix.MyDeskViewer
             if (ev.Kind != ClipboardSystemKind.Files)
                 return;
 
-            _remoteClipboardCopyKind = 2;
+            _remoteClipboardCopyKind = (byte)ClipboardSystemKind.Files;
             _remoteClipboardCopyPreview = ev.Preview ?? "";
             _lastRemoteClipboardCopySequence = ev.NativeSequence;
             // The local clipboard sequence is saved here so that any later local copy can be
@@ -456,7 +456,7 @@ namespace pl.elmetix.MyDeskViewer
         private void DisarmRemoteCopyPaste()
         {
             Interlocked.Exchange(ref _lastRemoteCopyTick, 0);
-            _remoteClipboardCopyKind = 0;
+            _remoteClipboardCopyKind = (byte)ClipboardSystemKind.None;
             _remoteClipboardCopyPreview = "";
             _localClipboardSequenceAtRemoteCopy = 0;
 
