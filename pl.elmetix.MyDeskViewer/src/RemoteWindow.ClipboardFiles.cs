@@ -497,6 +497,7 @@ namespace pl.elmetix.MyDeskViewer
             return true;
         }
 
+
         /// <summary>
         /// Limits paste-target logging to one entry per 150 ms.
         /// </summary>
@@ -512,341 +513,342 @@ namespace pl.elmetix.MyDeskViewer
             return true;
         }
 
-        private bool TrySetPendingRemoteDownloadTarget(PasteTargetInfo info, string from)
-        {
-            try
-            {
-                string target = string.IsNullOrWhiteSpace(info.Path) ? "" : info.Path.Trim();
 
-                // Only an Explorer or desktop folder that exists becomes the download target.
-                // Anything else leaves the current pending target unchanged.
-                if (!info.IsExplorer || string.IsNullOrWhiteSpace(target) || !Directory.Exists(target))
+            private bool TrySetPendingRemoteDownloadTarget(PasteTargetInfo info, string from)
+            {
+                try
                 {
+                    string target = string.IsNullOrWhiteSpace(info.Path) ? "" : info.Path.Trim();
+
+                    // Only an Explorer or desktop folder that exists becomes the download target.
+                    // Anything else leaves the current pending target unchanged.
+                    if (!info.IsExplorer || string.IsNullOrWhiteSpace(target) || !Directory.Exists(target))
+                    {
+                        if (logsLocal)
+                        {
+                            bool exists = !string.IsNullOrWhiteSpace(target) && Directory.Exists(target);
+
+                            _ = elog.log(
+                                elogPrefix,
+                                from,
+                                "REMOTE-DOWNLOAD-TARGET skipped: " +
+                                    (string.IsNullOrWhiteSpace(target) ? info.FallbackPath : target) +
+                                    ", isExplorer=" + info.IsExplorer +
+                                    ", exists=" + exists +
+                                    ", process=" + info.ProcessName +
+                                    ", class=" + info.ClassName +
+                                    ", source=" + info.Source,
+                                logsLocal);
+                        }
+
+                        return false;
+                    }
+
+                    // The directory and the time it was captured are written together under the
+                    // lock, so the reader sees a matching pair.
+                    lock (_remoteDownloadTargetLock)
+                    {
+                        _pendingRemoteDownloadTargetDir = target;
+                        _pendingRemoteDownloadTargetTick = Environment.TickCount64;
+                    }
+
                     if (logsLocal)
                     {
-                        bool exists = !string.IsNullOrWhiteSpace(target) && Directory.Exists(target);
-
                         _ = elog.log(
                             elogPrefix,
                             from,
-                            "REMOTE-DOWNLOAD-TARGET skipped: " +
-                                (string.IsNullOrWhiteSpace(target) ? info.FallbackPath : target) +
-                                ", isExplorer=" + info.IsExplorer +
-                                ", exists=" + exists +
+                            "REMOTE-DOWNLOAD-TARGET set: " +
+                                target +
+                                ", hwnd=0x" + info.Hwnd.ToInt64().ToString("X") +
+                                ", pid=" + info.ProcessId +
                                 ", process=" + info.ProcessName +
                                 ", class=" + info.ClassName +
+                                ", title=" + info.Title +
                                 ", source=" + info.Source,
+                            logsLocal);
+                    }
+
+                    return true;
+                }
+                catch (Exception ex)
+                {
+                    if (logsLocal)
+                    {
+                        _ = elog.log(
+                            elogPrefix,
+                            from,
+                            "REMOTE-DOWNLOAD-TARGET error: " + ex.Message,
                             logsLocal);
                     }
 
                     return false;
                 }
-
-                // The directory and the time it was captured are written together under the
-                // lock, so the reader sees a matching pair.
-                lock (_remoteDownloadTargetLock)
-                {
-                    _pendingRemoteDownloadTargetDir = target;
-                    _pendingRemoteDownloadTargetTick = Environment.TickCount64;
-                }
-
-                if (logsLocal)
-                {
-                    _ = elog.log(
-                        elogPrefix,
-                        from,
-                        "REMOTE-DOWNLOAD-TARGET set: " +
-                            target +
-                            ", hwnd=0x" + info.Hwnd.ToInt64().ToString("X") +
-                            ", pid=" + info.ProcessId +
-                            ", process=" + info.ProcessName +
-                            ", class=" + info.ClassName +
-                            ", title=" + info.Title +
-                            ", source=" + info.Source,
-                        logsLocal);
-                }
-
-                return true;
-            }
-            catch (Exception ex)
-            {
-                if (logsLocal)
-                {
-                    _ = elog.log(
-                        elogPrefix,
-                        from,
-                        "REMOTE-DOWNLOAD-TARGET error: " + ex.Message,
-                        logsLocal);
-                }
-
-                return false;
-            }
-        }
-
-        private bool TryCaptureForegroundRemoteDownloadTarget(string from)
-        {
-            try
-            {
-                PasteTargetInfo info = GetForegroundPasteTargetInfo();
-
-                string resolved = string.IsNullOrWhiteSpace(info.Path)
-                    ? info.FallbackPath
-                    : info.Path;
-
-                bool stored = TrySetPendingRemoteDownloadTarget(info, from);
-
-                if (logsLocal)
-                {
-                    _ = elog.log(
-                        elogPrefix,
-                        from,
-                        "REMOTE-DOWNLOAD-TARGET capture: stored=" + stored +
-                            ", path=" + resolved +
-                            ", hwnd=0x" + info.Hwnd.ToInt64().ToString("X") +
-                            ", pid=" + info.ProcessId +
-                            ", process=" + info.ProcessName +
-                            ", class=" + info.ClassName +
-                            ", title=" + info.Title +
-                            ", isExplorer=" + info.IsExplorer +
-                            ", source=" + info.Source,
-                        logsLocal);
-                }
-
-                return stored;
-            }
-            catch (Exception ex)
-            {
-                if (logsLocal)
-                {
-                    _ = elog.log(
-                        elogPrefix,
-                        from,
-                        "REMOTE-DOWNLOAD-TARGET capture error: " + ex.Message,
-                        logsLocal);
-                }
-
-                return false;
-            }
-        }
-
-        private string TakeRemoteDownloadTargetRoot(int transferId, string from, out bool usedPasteTarget, out string rootSource)
-        {
-            usedPasteTarget = false;
-            rootSource = "eview-clipboard-cache";
-
-            string target = "";
-            long capturedAt = 0;
-
-            // Taking the target also clears it, so each captured target serves only one
-            // transfer.
-            lock (_remoteDownloadTargetLock)
-            {
-                target = _pendingRemoteDownloadTargetDir;
-                capturedAt = _pendingRemoteDownloadTargetTick;
-
-                _pendingRemoteDownloadTargetDir = "";
-                _pendingRemoteDownloadTargetTick = 0;
             }
 
-            // A captured target is used only if it is at most 5 × 60 × 1000 = 300 000 ms
-            // old and the folder still exists.
-            if (!string.IsNullOrWhiteSpace(target) &&
-                capturedAt > 0 &&
-                Environment.TickCount64 - capturedAt <= 5 * 60 * 1000 &&
-                Directory.Exists(target))
+            private bool TryCaptureForegroundRemoteDownloadTarget(string from)
             {
-                usedPasteTarget = true;
-                rootSource = "explorer-paste-target";
-
-                string direct = Path.GetFullPath(target);
-
-                _ = elog.log(
-                    elogPrefix,
-                    from,
-                    $"REMOTE-COPY direct target root={direct}, transferId={transferId}",
-                    true);
-
-                return direct;
-            }
-
-            // The fallback is a new folder for each transfer under CommonApplicationData,
-            // named with the local time and the transferId as 8 hex digits. Example:
-            // transferId 26 gives …-0000001A.
-            string fallback = Path.Combine(
-                Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                    "elmetix.pl",
-                    "MyDeskViewer",
-                    "ClipboardCache"
-                ),
-                DateTime.Now.ToString("yyyyMMdd-HHmmssfff") + "-" + transferId.ToString("X8")
-            );
-
-            _ = elog.log(
-                elogPrefix,
-                from,
-                $"REMOTE-COPY fallback staging root={fallback}, transferId={transferId}",
-                true);
-
-            return fallback;
-        }
-
-        private async Task LogGlobalCtrlVPasteTargetAsync(string from)
-        {
-            try
-            {
-                PasteTargetInfo info = GetForegroundPasteTargetInfo();
-
-                string resolved = string.IsNullOrWhiteSpace(info.Path)
-                    ? info.FallbackPath
-                    : info.Path;
-
-                if (logsLocal)
-                {
-                    await elog.log(
-                        elogPrefix,
-                        from,
-                        "HANDLED: " +
-                            resolved +
-                            ", hwnd=0x" + info.Hwnd.ToInt64().ToString("X") +
-                            ", pid=" + info.ProcessId +
-                            ", process=" + info.ProcessName +
-                            ", class=" + info.ClassName +
-                            ", title=" + info.Title +
-                            ", isExplorer=" + info.IsExplorer +
-                            ", source=" + info.Source,
-                        logsLocal);
-                }
-            }
-            catch (Exception ex)
-            {
-                if (logsLocal)
-                {
-                    await elog.log(
-                        elogPrefix,
-                        from,
-                        "HANDLED: ERROR, ex=" + ex.Message,
-                        logsLocal);
-                }
-            }
-        }
-
-        /// <summary>
-        /// Compares process ids only. A window that cannot be identified (zero hwnd)
-        /// never counts as this client.
-        /// </summary>
-        private static bool IsThisClientForegroundWindow(PasteTargetInfo info)
-        {
-            try
-            {
-                if (info == null)
-                    return false;
-
-                // Foreground nie został rozpoznany.
-                // Nie traktuj tego jako "to jest ten sam proces".
-                if (info.Hwnd == IntPtr.Zero)
-                    return false;
-
-                int currentPid = Environment.ProcessId;
-
-                if (info.ProcessId == currentPid)
-                    return true;
-
-                return false;
-            }
-            catch
-            {
-                return false;
-            }
-        }
-
-        /// <summary>
-        /// Always returns an info object. Path is set only when an Explorer window
-        /// reports a folder, or when the foreground is the desktop. Every other case
-        /// sets only FallbackPath and Source.
-        /// </summary>
-        private static PasteTargetInfo GetForegroundPasteTargetInfo()
-        {
-            PasteTargetInfo info = new PasteTargetInfo();
-
-            try
-            {
-                info.Hwnd = GetForegroundWindow();
-
-                if (info.Hwnd == IntPtr.Zero)
-                {
-                    info.FallbackPath = "no-foreground-window";
-                    info.Source = "GetForegroundWindow";
-                    return info;
-                }
-
-                // The unchecked casts keep the native uint values as they are, without an
-                // overflow check.
-                uint threadId = GetWindowThreadProcessId(info.Hwnd, out uint pid);
-                info.ThreadId = unchecked((int)threadId);
-                info.ProcessId = unchecked((int)pid);
-
-                info.ClassName = GetWindowClassNameSafe(info.Hwnd);
-                info.Title = GetWindowTitleSafe(info.Hwnd);
-
                 try
                 {
-                    using Process process = Process.GetProcessById(info.ProcessId);
-                    info.ProcessName = process.ProcessName;
-                }
-                catch
-                {
-                    // If the process has exited or cannot be opened, a "pid-" name keeps
-                    // the Explorer checks working.
-                    info.ProcessName = "pid-" + info.ProcessId;
-                }
+                    PasteTargetInfo info = GetForegroundPasteTargetInfo();
 
-                // Any explorer.exe window or a known Explorer or desktop class counts as
-                // Explorer. Only the shell lookup or the desktop rule turns that into a
-                // path.
-                info.IsExplorer =
-                    info.ProcessName.Equals("explorer", StringComparison.OrdinalIgnoreCase) ||
-                    info.ClassName.Equals("CabinetWClass", StringComparison.OrdinalIgnoreCase) ||
-                    info.ClassName.Equals("ExploreWClass", StringComparison.OrdinalIgnoreCase) ||
-                    info.ClassName.Equals("Progman", StringComparison.OrdinalIgnoreCase) ||
-                    info.ClassName.Equals("WorkerW", StringComparison.OrdinalIgnoreCase);
+                    string resolved = string.IsNullOrWhiteSpace(info.Path)
+                        ? info.FallbackPath
+                        : info.Path;
 
-                if (info.IsExplorer)
-                {
-                    string shellPath = TryGetExplorerPathFromShellWindows(info.Hwnd);
+                    bool stored = TrySetPendingRemoteDownloadTarget(info, from);
 
-                    if (!string.IsNullOrWhiteSpace(shellPath))
+                    if (logsLocal)
                     {
-                        info.Path = shellPath;
-                        info.Source = "Shell.Application.Windows";
-                        return info;
+                        _ = elog.log(
+                            elogPrefix,
+                            from,
+                            "REMOTE-DOWNLOAD-TARGET capture: stored=" + stored +
+                                ", path=" + resolved +
+                                ", hwnd=0x" + info.Hwnd.ToInt64().ToString("X") +
+                                ", pid=" + info.ProcessId +
+                                ", process=" + info.ProcessName +
+                                ", class=" + info.ClassName +
+                                ", title=" + info.Title +
+                                ", isExplorer=" + info.IsExplorer +
+                                ", source=" + info.Source,
+                            logsLocal);
                     }
 
-                    // The desktop classes have no shell folder to look up, so they map to
-                    // the user's Desktop directory.
-                    if (info.ClassName.Equals("Progman", StringComparison.OrdinalIgnoreCase) ||
-                        info.ClassName.Equals("WorkerW", StringComparison.OrdinalIgnoreCase))
+                    return stored;
+                }
+                catch (Exception ex)
+                {
+                    if (logsLocal)
                     {
-                        info.Path = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
-                        info.Source = "DesktopWindow";
+                        _ = elog.log(
+                            elogPrefix,
+                            from,
+                            "REMOTE-DOWNLOAD-TARGET capture error: " + ex.Message,
+                            logsLocal);
+                    }
+
+                    return false;
+                }
+            }
+
+            private string TakeRemoteDownloadTargetRoot(int transferId, string from, out bool usedPasteTarget, out string rootSource)
+                {
+                    usedPasteTarget = false;
+                    rootSource = "eview-clipboard-cache";
+
+                    string target = "";
+                    long capturedAt = 0;
+
+                    // Taking the target also clears it, so each captured target serves only one
+                    // transfer.
+                    lock (_remoteDownloadTargetLock)
+                    {
+                        target = _pendingRemoteDownloadTargetDir;
+                        capturedAt = _pendingRemoteDownloadTargetTick;
+
+                        _pendingRemoteDownloadTargetDir = "";
+                        _pendingRemoteDownloadTargetTick = 0;
+                    }
+
+                    // A captured target is used only if it is at most 5 × 60 × 1000 = 300 000 ms
+                    // old and the folder still exists.
+                    if (!string.IsNullOrWhiteSpace(target) &&
+                        capturedAt > 0 &&
+                        Environment.TickCount64 - capturedAt <= 5 * 60 * 1000 &&
+                        Directory.Exists(target))
+                    {
+                        usedPasteTarget = true;
+                        rootSource = "explorer-paste-target";
+
+                        string direct = Path.GetFullPath(target);
+
+                        _ = elog.log(
+                            elogPrefix,
+                            from,
+                            $"REMOTE-COPY direct target root={direct}, transferId={transferId}",
+                            true);
+
+                        return direct;
+                    }
+
+                    // The fallback is a new folder for each transfer under CommonApplicationData,
+                    // named with the local time and the transferId as 8 hex digits. Example:
+                    // transferId 26 gives …-0000001A.
+                    string fallback = Path.Combine(
+                        Path.Combine(
+                            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                            "elmetix.pl",
+                            "MyDeskViewer",
+                            "ClipboardCache"
+                        ),
+                        DateTime.Now.ToString("yyyyMMdd-HHmmssfff") + "-" + transferId.ToString("X8")
+                    );
+
+                    _ = elog.log(
+                        elogPrefix,
+                        from,
+                        $"REMOTE-COPY fallback staging root={fallback}, transferId={transferId}",
+                        true);
+
+                    return fallback;
+                }
+
+                private async Task LogGlobalCtrlVPasteTargetAsync(string from)
+                    {
+                        try
+                        {
+                            PasteTargetInfo info = GetForegroundPasteTargetInfo();
+
+                            string resolved = string.IsNullOrWhiteSpace(info.Path)
+                                ? info.FallbackPath
+                                : info.Path;
+
+                            if (logsLocal)
+                            {
+                                await elog.log(
+                                    elogPrefix,
+                                    from,
+                                    "HANDLED: " +
+                                        resolved +
+                                        ", hwnd=0x" + info.Hwnd.ToInt64().ToString("X") +
+                                        ", pid=" + info.ProcessId +
+                                        ", process=" + info.ProcessName +
+                                        ", class=" + info.ClassName +
+                                        ", title=" + info.Title +
+                                        ", isExplorer=" + info.IsExplorer +
+                                        ", source=" + info.Source,
+                                    logsLocal);
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            if (logsLocal)
+                            {
+                                await elog.log(
+                                    elogPrefix,
+                                    from,
+                                    "HANDLED: ERROR, ex=" + ex.Message,
+                                    logsLocal);
+                            }
+                        }
+                    }
+
+                    /// <summary>
+                    /// Compares process ids only. A window that cannot be identified (zero hwnd)
+                    /// never counts as this client.
+                    /// </summary>
+                    private static bool IsThisClientForegroundWindow(PasteTargetInfo info)
+                    {
+                        try
+                        {
+                            if (info == null)
+                                return false;
+
+                            // Foreground nie został rozpoznany.
+                            // Nie traktuj tego jako "to jest ten sam proces".
+                            if (info.Hwnd == IntPtr.Zero)
+                                return false;
+
+                            int currentPid = Environment.ProcessId;
+
+                            if (info.ProcessId == currentPid)
+                                return true;
+
+                            return false;
+                        }
+                        catch
+                        {
+                            return false;
+                        }
+                    }
+
+                    /// <summary>
+                    /// Always returns an info object. Path is set only when an Explorer window
+                    /// reports a folder, or when the foreground is the desktop. Every other case
+                    /// sets only FallbackPath and Source.
+                    /// </summary>
+                    private static PasteTargetInfo GetForegroundPasteTargetInfo()
+                {
+                    PasteTargetInfo info = new PasteTargetInfo();
+
+                    try
+                    {
+                        info.Hwnd = GetForegroundWindow();
+
+                        if (info.Hwnd == IntPtr.Zero)
+                        {
+                            info.FallbackPath = "no-foreground-window";
+                            info.Source = "GetForegroundWindow";
+                            return info;
+                        }
+
+                        // The unchecked casts keep the native uint values as they are, without an
+                        // overflow check.
+                        uint threadId = GetWindowThreadProcessId(info.Hwnd, out uint pid);
+                        info.ThreadId = unchecked((int)threadId);
+                        info.ProcessId = unchecked((int)pid);
+
+                        info.ClassName = GetWindowClassNameSafe(info.Hwnd);
+                        info.Title = GetWindowTitleSafe(info.Hwnd);
+
+                        try
+                        {
+                            using Process process = Process.GetProcessById(info.ProcessId);
+                            info.ProcessName = process.ProcessName;
+                        }
+                        catch
+                        {
+                            // If the process has exited or cannot be opened, a "pid-" name keeps
+                            // the Explorer checks working.
+                            info.ProcessName = "pid-" + info.ProcessId;
+                        }
+
+                        // Any explorer.exe window or a known Explorer or desktop class counts as
+                        // Explorer. Only the shell lookup or the desktop rule turns that into a
+                        // path.
+                        info.IsExplorer =
+                            info.ProcessName.Equals("explorer", StringComparison.OrdinalIgnoreCase) ||
+                            info.ClassName.Equals("CabinetWClass", StringComparison.OrdinalIgnoreCase) ||
+                            info.ClassName.Equals("ExploreWClass", StringComparison.OrdinalIgnoreCase) ||
+                            info.ClassName.Equals("Progman", StringComparison.OrdinalIgnoreCase) ||
+                            info.ClassName.Equals("WorkerW", StringComparison.OrdinalIgnoreCase);
+
+                        if (info.IsExplorer)
+                        {
+                            string shellPath = TryGetExplorerPathFromShellWindows(info.Hwnd);
+
+                            if (!string.IsNullOrWhiteSpace(shellPath))
+                            {
+                                info.Path = shellPath;
+                                info.Source = "Shell.Application.Windows";
+                                return info;
+                            }
+
+                            // The desktop classes have no shell folder to look up, so they map to
+                            // the user's Desktop directory.
+                            if (info.ClassName.Equals("Progman", StringComparison.OrdinalIgnoreCase) ||
+                                info.ClassName.Equals("WorkerW", StringComparison.OrdinalIgnoreCase))
+                            {
+                                info.Path = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+                                info.Source = "DesktopWindow";
+                                return info;
+                            }
+                        }
+
+                        info.FallbackPath =
+                            "not-explorer:" +
+                            info.ProcessName + ":" +
+                            info.ClassName;
+
+                        info.Source = "ForegroundWindow";
+                        return info;
+                    }
+                    catch (Exception ex)
+                    {
+                        info.FallbackPath = "error:" + ex.Message;
+                        info.Source = "Exception";
                         return info;
                     }
                 }
-
-                info.FallbackPath =
-                    "not-explorer:" +
-                    info.ProcessName + ":" +
-                    info.ClassName;
-
-                info.Source = "ForegroundWindow";
-                return info;
-            }
-            catch (Exception ex)
-            {
-                info.FallbackPath = "error:" + ex.Message;
-                info.Source = "Exception";
-                return info;
-            }
-        }
     }
 }
