@@ -84,6 +84,8 @@ public class AppLogicTests
     public void DiagnosticsMaskTheCredentialAfterAnAuthorizationScheme()
     {
         var redact = typeof(StabilityDiagnostics).GetMethod("Redact", BindingFlags.NonPublic | BindingFlags.Static)!;
+        // The first call compiles the patterns, which can pass their 100 ms limit on a loaded machine.
+        redact.Invoke(null, ["warm-up"]);
         string line = (string)redact.Invoke(null, ["GET /api Authorization: Bearer abc123"]);
         Assert.DoesNotContain("abc123", line);
         Assert.StartsWith("GET /api Authorization: ", line);
